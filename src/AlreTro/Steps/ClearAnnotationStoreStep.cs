@@ -1,0 +1,6 @@
+namespace AlreTro.Steps
+{
+    class ClearAnnotationStoreStep
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace AlreTro
+{
+    public enum StubAction
+    {
+        None,
+        IfNotUsed,
+        Force
+    }
+}

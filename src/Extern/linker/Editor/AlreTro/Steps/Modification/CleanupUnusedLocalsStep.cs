@@ -1,0 +1,10 @@
+namespace AlreTro.Steps.Modification
+{
+    public class CleanupUnusedLocalsStep : BaseMethodModificationStep
+    {
+        public override Feature AssociatedFeature
+        {
+            get { return Feature.CleanupUnusedLocals; }
+        }
+    }
+}
