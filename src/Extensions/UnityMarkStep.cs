@@ -130,7 +130,7 @@ namespace AlreTro.Steps
 
             if (Context.DotnetRuntime == DotnetRuntime.Il2Cpp)
             {
-                if (IL2CPP.CompilerServicesSupport.IsSetOptionAttribute(ca))
+                if (Unity.IL2CPP.CompilerServicesSupport.IsSetOptionAttribute(ca))
                     return true;
 
                 if (_context.KeepUsedAttributeTypesOnly && ca.AttributeType.FullName == "System.ContextStaticAttribute")

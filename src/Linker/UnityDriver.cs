@@ -199,7 +199,7 @@ namespace AlreTro
 				p.RemoveStep(typeof(RegenerateGuidStep));
 
 			if (LinkerOptions.DisableEmbeddedLinkXml)
-				p.RemoveStep(typeof(Linker.Steps.Resolution.UnityBlacklistStep));
+				p.RemoveStep(typeof(Steps.Resolution.UnityBlacklistStep));
 
 			if (!LinkerOptions.EnableSnapshot)
 			{
@@ -251,7 +251,7 @@ namespace AlreTro
 				context.KeepUsedAttributeTypesOnly = true;
 
 			if (LinkerOptions.StripSecurity)
-				p.AddStepBefore(typeof(Linker.Steps.UnityMarkStep), new RemoveSecurityStep());
+				p.AddStepBefore(typeof(Steps.UnityMarkStep), new RemoveSecurityStep());
 
 			context.Resolver.IgnoreUnresolved = LinkerOptions.SkipUnresolved;
 			context.DotnetProfile = LinkerOptions.Dotnetprofile;
@@ -353,32 +353,32 @@ namespace AlreTro
 		{
 			var p = new Pipeline();
 
-			p.AppendStep(new Linker.Steps.SetupAndRegisterUnityEngineSteps());
+			p.AppendStep(new Steps.SetupAndRegisterUnityEngineSteps());
 
 			p.AppendStep(new LoadReferencesStep());
 
-			p.AppendStep(new Linker.Steps.Resolution.UnityBlacklistStep());
-			p.AppendStep(new Linker.Steps.Diagnostic.Reports.EarlyReportGenerationStep(_originalArguments));
-			p.AppendStep(new Linker.Steps.Diagnostic.CaptureInputSnapshot());
-			p.AppendStep(new Linker.Steps.Resolution.ResolveTestsStep());
-			p.AppendStep(new Linker.Steps.Resolution.BlacklistImplicitlyFromFilesStep());
-			p.AppendStep(new Linker.Steps.Resolution.ResolveFromPreserveAttribute());
-			p.AppendStep(new Linker.Steps.Resolution.PreserveIntPtrFields());
+			p.AppendStep(new Steps.Resolution.UnityBlacklistStep());
+			p.AppendStep(new Steps.Diagnostic.Reports.EarlyReportGenerationStep(_originalArguments));
+			p.AppendStep(new Steps.Diagnostic.CaptureInputSnapshot());
+			p.AppendStep(new Steps.Resolution.ResolveTestsStep());
+			p.AppendStep(new Steps.Resolution.BlacklistImplicitlyFromFilesStep());
+			p.AppendStep(new Steps.Resolution.ResolveFromPreserveAttribute());
+			p.AppendStep(new Steps.Resolution.PreserveIntPtrFields());
 
 			p.AppendStep(new TypeMapStep());
 
-			p.AppendStep(new Linker.Steps.Diagnostic.Reports.BeforeMarkReportGenerationStep());
+			p.AppendStep(new Steps.Diagnostic.Reports.BeforeMarkReportGenerationStep());
 
-			p.AppendStep(new Linker.Steps.UnityMarkStep());
-			p.AppendStep(new Linker.Steps.UnitySweepStep());
+			p.AppendStep(new Steps.UnityMarkStep());
+			p.AppendStep(new Steps.UnitySweepStep());
 			p.AppendStep(new CleanStep());
-			p.AppendStep(new Linker.Steps.StubifyStep());
-			p.AppendStep(new Linker.Steps.AddUnresolvedStubsStep());
+			p.AppendStep(new Steps.StubifyStep());
+			p.AppendStep(new Steps.AddUnresolvedStubsStep());
 			p.AppendStep(new RegenerateGuidStep());
-			p.AppendStep(new Linker.Steps.UnityOutputStep());
+			p.AppendStep(new Steps.UnityOutputStep());
 
-			p.AppendStep(new Linker.Steps.Diagnostic.Reports.ReportGenerationStep());
-			p.AppendStep(new Linker.Steps.Diagnostic.CaptureOutputSnapshot());
+			p.AppendStep(new Steps.Diagnostic.Reports.ReportGenerationStep());
+			p.AppendStep(new Steps.Diagnostic.CaptureOutputSnapshot());
 
 			return p;
 		}

@@ -6,6 +6,7 @@ namespace AlreTro.Steps
     {
         public UnityLinkContext Context => (UnityLinkContext) base.Context;
         public UnityAnnotationStore Annotations => Context.Annotations;
+        public UnityTracer Tracer => Context.Tracer;
 
         protected BaseUnityStep()
         {

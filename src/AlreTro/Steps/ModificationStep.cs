@@ -97,7 +97,7 @@ namespace AlreTro.Steps
                 {
                     Enqueue(method);
                 }
-                else if (result == PassResult.Unmodified)
+                else if (result == PassResult.NoneAvailable)
                 {
                     _completed.Add(method);
                 }

@@ -56,7 +56,7 @@ namespace AlreTro.Steps.Marking
 
         bool IsMethodNeeded(MethodDefinition method)
         {
-            if (Context.UnityRootStrategy == UnityRootStrategy.Std)
+            if (Context.UnityRootStrategy == UnityRootResolutionStrategy.UltraConservative)
                 return true;
 
             if (method.NoOrEmptyBody())

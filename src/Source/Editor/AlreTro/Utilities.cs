@@ -48,7 +48,7 @@ namespace AlreTro
             return provider.CustomAttributes.Any(attr => IsUsedByNativeAttribute(attr.AttributeType));
         }
 
-        public static bool HasRequiredByNative(ICustomAttributeProvider provider)
+        public static bool HasRequiredByNative(this ICustomAttributeProvider provider)
         {
             var attr = provider.CustomAttributes.FirstOrDefault(ca => IsRequiredByNativeAttribute(ca.AttributeType));
             if (attr == null)

@@ -121,7 +121,7 @@ namespace AlreTro.Modification
 			_pendingModifications.Add(Actions.Replace.Create(instruction, replacementSequence));
 		}
 
-		public void ReplaceBody(ReplacementInstruction[] replacementSequence)
+		public void ReplaceBody(params ReplacementInstruction[] replacementSequence)
 		{
 			_pendingModifications.Add(Actions.ReplaceBody.Create(_body, replacementSequence));
 		}
@@ -161,7 +161,7 @@ namespace AlreTro.Modification
 				_pendingModifications.Clear();
 				_modificationContextCallbacks.ChangesApplied();
 
-				return madeAnyModifications ? PassResult.ModificationsMade : PassResult.NoneAvailable;
+				return madeAnyModifications ? PassResult.Modified : PassResult.NoneAvailable;
 			}
 			catch (AbortedEditException ex)
 			{

@@ -8,8 +8,6 @@ using System.IO.Compression;
 using Unity.IL2CPP.Common;
 using AlreTro.Modification;
 using AlreTro.Modification.Stats;
-using AlreTro.Steps.Diagnostic.Tracing;
-using AlreTro.Steps.Reporting;
 
 namespace AlreTro.Steps.Diagnostic.Reports
 {

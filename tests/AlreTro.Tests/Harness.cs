@@ -1,0 +1,84 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Mono.Cecil;
+using Xunit;
+
+namespace AlreTro.Tests
+{
+	// A temp folder with input assemblies compiled by mcs, and runs of AlreTro.exe as users start it.
+	public class Harness : IDisposable
+	{
+		public static readonly string ClassLibraries = Path.GetDirectoryName(typeof(object).Assembly.Location);
+		static readonly string Bin = Path.GetDirectoryName(typeof(Harness).Assembly.Location);
+
+		public readonly string Dir = Path.Combine(Path.GetTempPath(), "alretro-" + Guid.NewGuid().ToString("N"));
+		public string In => Path.Combine(Dir, "in");
+		public string Out => Path.Combine(Dir, "out");
+
+		public Harness()
+		{
+			Directory.CreateDirectory(In);
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(Dir, true);
+		}
+
+		public string UnityEngine()
+		{
+			var path = Path.Combine(In, "UnityEngine.dll");
+			File.Copy(Path.Combine(Bin, "UnityEngine.dll"), path, true);
+			return path;
+		}
+
+		public string Compile(string name, string source, params string[] references)
+		{
+			var cs = Write(name + ".cs", source);
+			var dll = Path.Combine(In, name + ".dll");
+			var refs = string.Concat(references.Select(r => $" -r:{(File.Exists(Path.Combine(In, r + ".dll")) ? Path.Combine(In, r + ".dll") : r + ".dll")}"));
+			var result = Exec("mcs", $"-target:library -optimize- -nowarn:219,414,169 -out:{dll}{refs} {cs}");
+			Assert.True(result.ExitCode == 0, result.Output);
+			return dll;
+		}
+
+		public string Write(string fileName, string text)
+		{
+			var path = Path.Combine(Dir, fileName);
+			File.WriteAllText(path, text);
+			return path;
+		}
+
+		// Links with the input folder and the class libraries as search directories, into Out.
+		public (int ExitCode, string Output) Link(params string[] args)
+		{
+			return Exec("mono", $"--debug \"{Path.Combine(Bin, "AlreTro.exe")}\" -d={In} -d={ClassLibraries} -o={Out} " + string.Join(" ", args));
+		}
+
+		public (int ExitCode, string Output) LinkOk(params string[] args)
+		{
+			var result = Link(args);
+			Assert.True(result.ExitCode == 0, result.Output);
+			return result;
+		}
+
+		public AssemblyDefinition Output(string name)
+		{
+			return AssemblyDefinition.ReadAssembly(new MemoryStream(File.ReadAllBytes(Path.Combine(Out, name + ".dll"))));
+		}
+
+		public static (int ExitCode, string Output) Exec(string file, string args)
+		{
+			var info = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+			using (var process = Process.Start(info))
+			{
+				var error = process.StandardError.ReadToEndAsync();
+				var output = process.StandardOutput.ReadToEnd();
+				process.WaitForExit();
+				return (process.ExitCode, output + error.Result);
+			}
+		}
+	}
+}
