@@ -48,20 +48,6 @@ namespace AlreTro.Modification
 
         public static bool EvaluateGreaterThanUnsigned(Instruction ins1, Instruction ins2)
         {
-            if (ins1.Operand == null && ins2.Operand == null)
-            {
-                return ins1.OpCode.Code > ins2.OpCode.Code;
-            }
-
-            if (ins1.Operand is sbyte)
-            {
-                var lhsb = (sbyte)ins1.Operand;
-                if (ins2.Operand is sbyte)
-                {
-                    var rhsb = (sbyte)ins2.Operand;
-                    return lhsb > rhsb;
-                }
-            }
             if (ins1.TryGetOperandAsUInt(out var lhsui) && ins2.TryGetOperandAsUInt(out var rhsui))
             {
                 return lhsui > rhsui;

@@ -11,7 +11,7 @@ namespace AlreTro.Tests
 	public class Harness : IDisposable
 	{
 		public static readonly string ClassLibraries = Path.GetDirectoryName(typeof(object).Assembly.Location);
-		static readonly string Bin = Path.GetDirectoryName(typeof(Harness).Assembly.Location);
+		static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(Harness).Assembly.CodeBase).LocalPath);
 
 		public readonly string Dir = Path.Combine(Path.GetTempPath(), "alretro-" + Guid.NewGuid().ToString("N"));
 		public string In => Path.Combine(Dir, "in");

@@ -1,0 +1,109 @@
+// Stand-in for the Mono linker's API (Mono.Linker.Steps): written from AlreTro's call sites.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Mono.Cecil;
+using Mono.Collections.Generic;
+
+namespace Mono.Linker.Steps
+{
+	public class SweepStep : BaseStep
+	{
+		protected override void Process()
+		{
+			var assemblies = Context.GetAssemblies();
+			foreach (var assembly in assemblies)
+			{
+				var action = Annotations.GetAction(assembly);
+				if (action == AssemblyAction.Link || action == AssemblyAction.AddBypassNGenUsed)
+					SweepAssembly(assembly);
+			}
+			var deleted = new HashSet<string>(assemblies.Where(a => Annotations.GetAction(a) == AssemblyAction.Delete).Select(a => a.Name.Name));
+			foreach (var assembly in assemblies.Where(a => OutputStep.IsWritten(Annotations.GetAction(a))))
+			{
+				foreach (var module in assembly.Modules)
+				{
+					RemoveWhere(module.AssemblyReferences, r => deleted.Contains(r.Name));
+					RemoveWhere(module.ExportedTypes, t => t.Scope is AssemblyNameReference && deleted.Contains(t.Scope.Name));
+				}
+			}
+		}
+
+		private void SweepAssembly(AssemblyDefinition assembly)
+		{
+			if (!assembly.Modules.Any(m => Annotations.IsMarked(m) || m.Types.Any(Annotations.IsMarked)))
+			{
+				var forwarderOnly = assembly.MainModule.HasExportedTypes && assembly.Modules.All(m => m.Types.Count <= 1);
+				Annotations.SetAction(assembly, forwarderOnly && Context.KeepTypeForwarderOnlyAssemblies ? AssemblyAction.Copy : AssemblyAction.Delete);
+				return;
+			}
+			SweepAttributes(assembly);
+			foreach (var module in assembly.Modules)
+			{
+				SweepAttributes(module);
+				SweepTypes(module.Types);
+			}
+		}
+
+		private void SweepTypes(Collection<TypeDefinition> types)
+		{
+			for (int i = types.Count - 1; i >= 0; i--)
+			{
+				var type = types[i];
+				if (!Annotations.IsMarked(type) && type.Name != "<Module>")
+				{
+					types.RemoveAt(i);
+					continue;
+				}
+				SweepTypes(type.NestedTypes);
+				RemoveWhere(type.Fields, f => !Annotations.IsMarked(f));
+				RemoveWhere(type.Methods, m => !Annotations.IsMarked(m));
+				RemoveWhere(type.Properties, p => !Annotations.IsMarked(p));
+				RemoveWhere(type.Events, e => !Annotations.IsMarked(e));
+				RemoveWhere(type.Interfaces, IsRemovedInterface);
+				SweepAttributes(type);
+				foreach (var parameter in type.GenericParameters)
+					SweepAttributes(parameter);
+				foreach (var member in type.Fields.Cast<ICustomAttributeProvider>().Concat(type.Properties).Concat(type.Events))
+					SweepAttributes(member);
+				foreach (var method in type.Methods)
+				{
+					SweepAttributes(method);
+					SweepAttributes(method.MethodReturnType);
+					foreach (var parameter in method.Parameters)
+						SweepAttributes(parameter);
+					foreach (var parameter in method.GenericParameters)
+						SweepAttributes(parameter);
+				}
+			}
+		}
+
+		private bool IsRemovedInterface(InterfaceImplementation implementation)
+		{
+			if (Annotations.IsMarked(implementation))
+				return false;
+			var type = implementation.InterfaceType.Resolve();
+			return type != null && !Annotations.IsMarked(type);
+		}
+
+		// An attribute stays when its constructor was marked (or lives where it cannot be resolved).
+		private void SweepAttributes(ICustomAttributeProvider provider)
+		{
+			if (provider.HasCustomAttributes)
+				RemoveWhere(provider.CustomAttributes, ca =>
+				{
+					var constructor = ca.Constructor.Resolve();
+					return constructor != null && !Annotations.IsMarked(constructor);
+				});
+		}
+
+		private static void RemoveWhere<T>(Collection<T> items, Func<T, bool> predicate)
+		{
+			for (int i = items.Count - 1; i >= 0; i--)
+			{
+				if (predicate(items[i]))
+					items.RemoveAt(i);
+			}
+		}
+	}
+}
