@@ -29,11 +29,11 @@ namespace Mono.Linker
 				_steps.Insert(index, step);
 		}
 
+		// A target that has already run (and left the list) makes the step run next, after the running one.
 		public void AddStepAfter(Type target, IStep step)
 		{
 			var index = _steps.FindIndex(target.IsInstanceOfType);
-			if (index >= 0)
-				_steps.Insert(index + 1, step);
+			_steps.Insert(index >= 0 ? index + 1 : Math.Min(1, _steps.Count), step);
 		}
 
 		public void RemoveStep(Type target)

@@ -87,7 +87,7 @@ namespace Mono.Linker
 		private static string Name(object o)
 		{
 			var provider = o as IMetadataTokenProvider;
-			return provider != null ? provider.MetadataToken.TokenType + ":" + o : o.ToString();
+			return provider != null ? provider.MetadataToken.TokenType + ":" + o : System.Convert.ToString(o);
 		}
 	}
 }

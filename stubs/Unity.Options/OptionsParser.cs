@@ -133,9 +133,10 @@ namespace Unity.Options
 			}
 		}
 
+		// A comma followed by a space does not separate values: "Type, Assembly.dll" stays one value.
 		static string[] Split(string value)
 		{
-			return value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+			return Regex.Split(value, @",(?!\s)").Where(v => v.Length > 0).ToArray();
 		}
 
 		static object Parse(Type type, string value, Func<Type, string, object> customValueParser)

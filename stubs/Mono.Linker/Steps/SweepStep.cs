@@ -9,6 +9,9 @@ namespace Mono.Linker.Steps
 {
 	public class SweepStep : BaseStep
 	{
+		// Removals wait until every assembly is decided, so references into other swept assemblies still resolve.
+		private readonly List<Action> _removals = new List<Action>();
+
 		protected override void Process()
 		{
 			var assemblies = Context.GetAssemblies();
@@ -27,6 +30,8 @@ namespace Mono.Linker.Steps
 					RemoveWhere(module.ExportedTypes, t => t.Scope is AssemblyNameReference && deleted.Contains(t.Scope.Name));
 				}
 			}
+			_removals.ForEach(remove => remove());
+			_removals.Clear();
 		}
 
 		private void SweepAssembly(AssemblyDefinition assembly)
@@ -47,14 +52,9 @@ namespace Mono.Linker.Steps
 
 		private void SweepTypes(Collection<TypeDefinition> types)
 		{
-			for (int i = types.Count - 1; i >= 0; i--)
+			RemoveWhere(types, t => !Annotations.IsMarked(t) && t.Name != "<Module>");
+			foreach (var type in types.Where(t => Annotations.IsMarked(t) || t.Name == "<Module>"))
 			{
-				var type = types[i];
-				if (!Annotations.IsMarked(type) && type.Name != "<Module>")
-				{
-					types.RemoveAt(i);
-					continue;
-				}
 				SweepTypes(type.NestedTypes);
 				RemoveWhere(type.Fields, f => !Annotations.IsMarked(f));
 				RemoveWhere(type.Methods, m => !Annotations.IsMarked(m));
@@ -97,13 +97,10 @@ namespace Mono.Linker.Steps
 				});
 		}
 
-		private static void RemoveWhere<T>(Collection<T> items, Func<T, bool> predicate)
+		private void RemoveWhere<T>(Collection<T> items, Func<T, bool> predicate)
 		{
-			for (int i = items.Count - 1; i >= 0; i--)
-			{
-				if (predicate(items[i]))
-					items.RemoveAt(i);
-			}
+			var removed = items.Where(predicate).ToList();
+			_removals.Add(() => removed.ForEach(item => items.Remove(item)));
 		}
 	}
 }

@@ -6,9 +6,12 @@ namespace AlreTro
 {
 	public class AssemblyDependenciesComponent
 	{
-		public IEnumerable<AssemblyNameReference> GetReferencedAssembliesFor(AssemblyDefinition assembly)
+		// Resolved through the reference itself, so that a Windows Runtime reference finds its .winmd.
+		public IEnumerable<AssemblyDefinition> GetReferencedAssembliesFor(AssemblyDefinition assembly)
 		{
-			return assembly.Modules.SelectMany(module => module.AssemblyReferences);
+			return assembly.Modules.SelectMany(module => module.AssemblyReferences)
+				.Select(reference => assembly.MainModule.AssemblyResolver.Resolve(reference))
+				.Where(referenced => referenced != null);
 		}
 	}
 }
