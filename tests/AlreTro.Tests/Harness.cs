@@ -11,7 +11,8 @@ namespace AlreTro.Tests
 	public class Harness : IDisposable
 	{
 		public static readonly string ClassLibraries = Path.GetDirectoryName(typeof(object).Assembly.Location);
-		static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(Harness).Assembly.CodeBase).LocalPath);
+		public static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(Harness).Assembly.CodeBase).LocalPath);
+		public static readonly string Repository = Path.GetFullPath(Path.Combine(Bin, "../../../../.."));
 
 		public readonly string Dir = Path.Combine(Path.GetTempPath(), "alretro-" + Guid.NewGuid().ToString("N"));
 		public string In => Path.Combine(Dir, "in");
@@ -51,10 +52,15 @@ namespace AlreTro.Tests
 			return path;
 		}
 
+		public (int ExitCode, string Output) Run(string args)
+		{
+			return Exec("mono", $"--debug \"{Path.Combine(Bin, "AlreTro.exe")}\" {args}");
+		}
+
 		// Links with the input folder and the class libraries as search directories, into Out.
 		public (int ExitCode, string Output) Link(params string[] args)
 		{
-			return Exec("mono", $"--debug \"{Path.Combine(Bin, "AlreTro.exe")}\" -d={In} -d={ClassLibraries} -o={Out} " + string.Join(" ", args));
+			return Run($"-d={In} -d={ClassLibraries} -o={Out} " + string.Join(" ", args));
 		}
 
 		public (int ExitCode, string Output) LinkOk(params string[] args)
