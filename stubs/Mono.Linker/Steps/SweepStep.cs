@@ -22,6 +22,9 @@ namespace Mono.Linker.Steps
 					SweepAssembly(assembly);
 			}
 			var deleted = new HashSet<string>(assemblies.Where(a => Annotations.GetAction(a) == AssemblyAction.Delete).Select(a => a.Name.Name));
+			// A copied assembly that refers to a deleted one is saved without those references.
+			foreach (var assembly in assemblies.Where(a => Annotations.GetAction(a) == AssemblyAction.Copy && a.Modules.Any(m => m.AssemblyReferences.Any(r => deleted.Contains(r.Name)))))
+				Annotations.SetAction(assembly, AssemblyAction.Save);
 			foreach (var assembly in assemblies.Where(a => OutputStep.IsWritten(Annotations.GetAction(a))))
 			{
 				foreach (var module in assembly.Modules)
