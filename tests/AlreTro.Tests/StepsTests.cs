@@ -198,5 +198,25 @@ class Square : Lib.Shape { public override int Area() { return 4; } }", "Lib", "
 				Assert.All(run.Body.Instructions.Select(i => i.Operand).OfType<MethodReference>().Where(m => m.DeclaringType.Name != "Absent"), m => Assert.NotNull(m.Resolve()));
 			}
 		}
+
+		[Fact]
+		public void AggressiveRuleSetRootsTheProjectionsOfALoadedWindowsRuntimeAssembly()
+		{
+			using (var h = new Harness())
+			{
+				var winmd = AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition("Windows", new System.Version(255, 255, 255, 255)) { IsWindowsRuntime = true }, "Windows.winmd", ModuleKind.Dll);
+				winmd.MainModule.RuntimeVersion = "WindowsRuntime 1.4";
+				winmd.MainModule.Types.Add(new TypeDefinition("Windows.Foundation", "Uri", TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.WindowsRuntime, winmd.MainModule.TypeSystem.Object));
+				winmd.Write(Path.Combine(h.In, "Windows.winmd"));
+				var app = "-a=" + h.Compile("App", "public static class App { public static void Run() { new System.Collections.Specialized.StringCollection(); } }", "System") + " --skip-unresolved";
+				var system = AssemblyDefinition.ReadAssembly(Path.Combine(Harness.ClassLibraries, "System.dll")).MainModule.GetType("System.Uri").Methods.Count;
+
+				h.LinkOk(app, "-a=" + Path.Combine(h.In, "Windows.winmd"), "-p=link,System", "--rule-set=aggressive");
+				Assert.Equal(system, h.Output("System").MainModule.GetType("System.Uri").Methods.Count);
+
+				h.LinkOk(app, "-p=link,System", "--rule-set=aggressive");
+				Assert.Null(h.Output("System").MainModule.GetType("System.Uri"));
+			}
+		}
 	}
 }
