@@ -390,8 +390,8 @@ namespace AlreTro.Modification.Extensions
 
 		public static IEnumerable<Instruction> Compares(this Collection<Instruction> instructions)
 		{
-			return instructions.Where(ins => ins.OpCode.Code == Code.Ceq || ins.OpCode.Code == Code.Cgt || ins.OpCode.Code == Code.Cgt_Un
-				|| ins.OpCode.Code == Code.Clt || ins.OpCode.Code == Code.Clt_Un);
+			// ceq, cgt, cgt.un, clt, clt.un follow each other in Code
+			return instructions.Where(ins => ins.OpCode.Code >= Code.Ceq && ins.OpCode.Code <= Code.Clt_Un);
 		}
 
 		public static bool IsStoreLocalIndexed(this Code code)

@@ -9,13 +9,12 @@ namespace Mono.Linker
 	{
 		private readonly LinkContext _context;
 		protected readonly HashSet<IMetadataTokenProvider> marked = new HashSet<IMetadataTokenProvider>();
-		protected readonly HashSet<IMetadataTokenProvider> processed = new HashSet<IMetadataTokenProvider>();
+		private readonly HashSet<IMetadataTokenProvider> processed = new HashSet<IMetadataTokenProvider>();
 		protected readonly Dictionary<AssemblyDefinition, AssemblyAction> assembly_actions = new Dictionary<AssemblyDefinition, AssemblyAction>();
 		protected readonly Dictionary<MethodDefinition, MethodAction> method_actions = new Dictionary<MethodDefinition, MethodAction>();
 		protected readonly Dictionary<TypeDefinition, TypePreserve> preserved_types = new Dictionary<TypeDefinition, TypePreserve>();
 		private readonly Dictionary<MethodDefinition, List<MethodDefinition>> _overrides = new Dictionary<MethodDefinition, List<MethodDefinition>>();
 		private readonly Dictionary<MethodDefinition, List<MethodDefinition>> _baseMethods = new Dictionary<MethodDefinition, List<MethodDefinition>>();
-		private readonly Dictionary<AssemblyDefinition, ISymbolReader> _symbolReaders = new Dictionary<AssemblyDefinition, ISymbolReader>();
 		private readonly Dictionary<AssemblyDefinition, HashSet<string>> _resourcesToRemove = new Dictionary<AssemblyDefinition, HashSet<string>>();
 
 		public AnnotationStore(LinkContext context)
@@ -118,9 +117,9 @@ namespace Mono.Linker
 			return _baseMethods.TryGetValue(method, out bases) ? bases : null;
 		}
 
+		// The module holds (and disposes) the reader it read its symbols with; nothing asks the store for it.
 		public void AddSymbolReader(AssemblyDefinition assembly, ISymbolReader symbolReader)
 		{
-			_symbolReaders[assembly] = symbolReader;
 		}
 
 		public void AddResourceToRemove(AssemblyDefinition assembly, string name)

@@ -1,6 +1,4 @@
 // Stand-in for the Mono linker's API (Mono.Linker): written from AlreTro's call sites.
-using Mono.Cecil;
-
 namespace Mono.Linker
 {
 	public interface ILogger
@@ -10,6 +8,5 @@ namespace Mono.Linker
 
 	public interface IAssemblyLoader
 	{
-		AssemblyDefinition Load(string name);
 	}
 }

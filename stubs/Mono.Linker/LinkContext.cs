@@ -124,7 +124,6 @@ namespace Mono.Linker
 				if (reader == null)
 					return;
 				module.ReadSymbols(reader);
-				Annotations.AddSymbolReader(assembly, reader);
 			}
 			catch (Exception)
 			{

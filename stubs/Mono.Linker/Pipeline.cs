@@ -54,7 +54,6 @@ namespace Mono.Linker
 				context.Tracer.Push(step);
 				step.Process(context);
 				context.Tracer.Pop();
-				context.Tracer.Save();
 				_steps.Remove(step);
 			}
 		}

@@ -15,18 +15,28 @@ namespace Mono.Linker
 		private readonly HashSet<KeyValuePair<string, string>> _seen = new HashSet<KeyValuePair<string, string>>();
 		private bool _started;
 		private bool _dirty;
+		private string _dependenciesFileName;
 
 		public Tracer(LinkContext context)
 		{
 			_context = context;
 		}
 
-		public string DependenciesFileName { get; set; }
+		// A step that reads the file mid-run (the report) asks for its name first, so the edges so far are written then.
+		public string DependenciesFileName
+		{
+			get
+			{
+				Save();
+				return _dependenciesFileName;
+			}
+			set { _dependenciesFileName = value; }
+		}
 
 		public void Start()
 		{
-			if (DependenciesFileName == null)
-				DependenciesFileName = Path.Combine(_context.OutputDirectory, "linker-dependencies.xml.gz");
+			if (_dependenciesFileName == null)
+				_dependenciesFileName = Path.Combine(_context.OutputDirectory, "linker-dependencies.xml.gz");
 			_started = true;
 			_dirty = true;
 		}
@@ -61,15 +71,14 @@ namespace Mono.Linker
 			_started = false;
 		}
 
-		// Rewrites the file when edges were added, so steps that read it mid-run find a complete document.
-		internal void Save()
+		private void Save()
 		{
 			if (!_started || !_dirty)
 				return;
 			_dirty = false;
-			Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(DependenciesFileName)));
-			using (Stream file = File.Create(DependenciesFileName))
-			using (var stream = DependenciesFileName.EndsWith(".gz") ? new GZipStream(file, CompressionMode.Compress) : file)
+			Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_dependenciesFileName)));
+			using (Stream file = File.Create(_dependenciesFileName))
+			using (var stream = _dependenciesFileName.EndsWith(".gz") ? new GZipStream(file, CompressionMode.Compress) : file)
 			using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { Indent = true }))
 			{
 				writer.WriteStartElement("dependencies");

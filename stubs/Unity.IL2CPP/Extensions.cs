@@ -10,9 +10,9 @@ namespace Unity.IL2CPP
 {
 	public static class Extensions
 	{
-		public static bool IsEnum(TypeReference type)
+		public static bool IsEnum(TypeDefinition type)
 		{
-			return !(type is TypeSpecification) && !type.IsGenericParameter && type.Resolve()?.IsEnum == true;
+			return type.IsEnum;
 		}
 
 		public static bool IsVoid(this TypeReference type)

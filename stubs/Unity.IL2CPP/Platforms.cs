@@ -1,7 +1,7 @@
 // Stand-in for IL2CPP's architectures, runtime platforms and class-library profiles (Unity.IL2CPP.Common, Unity.IL2CPP.Common.Profiles): written from AlreTro's call sites.
 using System;
 using System.Collections.Generic;
-using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using NiceIO;
 
@@ -123,10 +123,8 @@ namespace Unity.IL2CPP.Common.Profiles
 		{
 			get
 			{
-				var classLibraries = Path.GetDirectoryName(typeof(object).Assembly.Location).ToNPath();
-				yield return classLibraries;
-				if (classLibraries.Combine("Facades").DirectoryExists())
-					yield return classLibraries.Combine("Facades");
+				var classLibraries = typeof(object).Assembly.Location.ToNPath().Parent;
+				return new[] { classLibraries, classLibraries.Combine("Facades") }.Where(d => d.DirectoryExists());
 			}
 		}
 

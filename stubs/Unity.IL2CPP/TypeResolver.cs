@@ -39,8 +39,6 @@ namespace Unity.IL2CPP.ILPreProcessor
 					return new ByReferenceType(Resolve(byReference.ElementType));
 				case PointerType pointer:
 					return new PointerType(Resolve(pointer.ElementType));
-				case PinnedType pinned:
-					return new PinnedType(Resolve(pinned.ElementType));
 				case RequiredModifierType required:
 					return new RequiredModifierType(required.ModifierType, Resolve(required.ElementType));
 				case OptionalModifierType optional:

@@ -1,6 +1,5 @@
 // Stand-in for IL2CPP's assembly resolver view and Windows Runtime projections (Unity.IL2CPP.Common): written from AlreTro's call sites.
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Mono.Cecil;
 using NiceIO;
@@ -119,8 +118,8 @@ namespace Unity.IL2CPP.Common
 				{
 					_windowsRuntimeModules = _resolver.GetSearchDirectories()
 						.Where(d => d.DirectoryExists())
-						.SelectMany(d => Directory.GetFiles(d, "*.winmd"))
-						.Select(f => _resolver.Resolve(new AssemblyNameReference(Path.GetFileNameWithoutExtension(f), null) { IsWindowsRuntime = true }))
+						.SelectMany(d => d.Files("*.winmd"))
+						.Select(f => _resolver.Resolve(new AssemblyNameReference(f.FileNameWithoutExtension, null) { IsWindowsRuntime = true }))
 						.Where(a => a != null)
 						.Select(a => a.MainModule)
 						.ToList();

@@ -6,11 +6,10 @@ namespace Unity.Options
 {
 	public static class OptionsHelpers
 	{
-		// Creates the subclass of T, among the loaded assemblies, whose name (case-insensitive) is value.
+		// Creates the subclass of T, from T's assembly, whose name (case-insensitive) is value.
 		public static T CreateInstanceWithName<T>(string value, Func<T, string> nameSelector)
 		{
-			var instances = AppDomain.CurrentDomain.GetAssemblies()
-				.SelectMany(a => a.GetTypes())
+			var instances = typeof(T).Assembly.GetTypes()
 				.Where(t => t.IsSubclassOf(typeof(T)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null)
 				.Select(t => (T)Activator.CreateInstance(t))
 				.ToList();

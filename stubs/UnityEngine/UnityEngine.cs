@@ -4,23 +4,11 @@ using UnityEngine.Scripting;
 
 namespace UnityEngine
 {
-	public class Object
+	public class MonoBehaviour
 	{
 	}
 
-	public class Component : Object
-	{
-	}
-
-	public class Behaviour : Component
-	{
-	}
-
-	public class MonoBehaviour : Behaviour
-	{
-	}
-
-	public class ScriptableObject : Object
+	public class ScriptableObject
 	{
 	}
 

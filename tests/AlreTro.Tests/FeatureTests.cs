@@ -4,6 +4,7 @@ using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Xunit;
+using static AlreTro.Tests.Harness;
 
 namespace AlreTro.Tests
 {
@@ -125,7 +126,7 @@ public class Unused { public void CallsEmpty() { Empty.Nothing(); } }");
 
 				h.LinkOk($"-x={xml}", "-c=link", "--platform=WindowsDesktop", "--enable-feature=PlatformFixing");
 
-				var before = Read(Path.Combine(Harness.ClassLibraries, "mscorlib.dll")).MainModule.GetType("System.OperatingSystem");
+				var before = Read(Path.Combine(ClassLibraries, "mscorlib.dll")).MainModule.GetType("System.OperatingSystem");
 				var after = h.Output("mscorlib").MainModule.GetType("System.OperatingSystem");
 				Assert.Equal("ldarg.0 ldfld ret", Describe(before, "get_Platform"));
 				Assert.Equal("ldc.i4.s ret", Describe(after, "get_Platform"));
@@ -179,11 +180,6 @@ public class Unused { public void CallsEmpty() { Empty.Nothing(); } }");
 			if (body.ExceptionHandlers.Count > 0)
 				text += " try:" + body.ExceptionHandlers.Count;
 			return text;
-		}
-
-		static AssemblyDefinition Read(string path)
-		{
-			return AssemblyDefinition.ReadAssembly(new MemoryStream(File.ReadAllBytes(path)));
 		}
 
 		static void Rewrite(string dll, string method, Action<ILProcessor, MethodBody> edit)

@@ -28,21 +28,26 @@ namespace AlreTro.Tests
 			Directory.Delete(Dir, true);
 		}
 
-		public string UnityEngine()
+		public void UnityEngine()
 		{
-			var path = Path.Combine(In, "UnityEngine.dll");
-			File.Copy(Path.Combine(Bin, "UnityEngine.dll"), path, true);
-			return path;
+			File.Copy(Path.Combine(Bin, "UnityEngine.dll"), Path.Combine(In, "UnityEngine.dll"), true);
 		}
 
+		// Compiles In/name.dll; a reference is an assembly of In when there is one, else of the class libraries.
 		public string Compile(string name, string source, params string[] references)
 		{
 			var cs = Write(name + ".cs", source);
 			var dll = Path.Combine(In, name + ".dll");
-			var refs = string.Concat(references.Select(r => $" -r:{(File.Exists(Path.Combine(In, r + ".dll")) ? Path.Combine(In, r + ".dll") : r + ".dll")}"));
-			var result = Exec("mcs", $"-target:library -optimize- -nowarn:219,414,169 -out:{dll}{refs} {cs}");
-			Assert.True(result.ExitCode == 0, result.Output);
+			var refs = string.Concat(references.Select(r => " -r:" + (File.Exists(Path.Combine(In, r + ".dll")) ? Path.Combine(In, r) : r) + ".dll"));
+			Mcs($"-optimize- -nowarn:219,414,169 -out:{dll}{refs} {cs}");
 			return dll;
+		}
+
+		// Builds a library with mcs from the given arguments (output, references, sources, ...).
+		public static void Mcs(string args)
+		{
+			var result = Exec("mcs", "-target:library " + args);
+			Assert.True(result.ExitCode == 0, result.Output);
 		}
 
 		public string Write(string fileName, string text)
@@ -50,6 +55,12 @@ namespace AlreTro.Tests
 			var path = Path.Combine(Dir, fileName);
 			File.WriteAllText(path, text);
 			return path;
+		}
+
+		// A link.xml that roots the type Root of Game.
+		public string RootXml()
+		{
+			return Write("link.xml", "<linker><assembly fullname=\"Game\"><type fullname=\"Root\" /></assembly></linker>");
 		}
 
 		public (int ExitCode, string Output) Run(string args)
@@ -72,10 +83,25 @@ namespace AlreTro.Tests
 
 		public AssemblyDefinition Output(string name)
 		{
-			return AssemblyDefinition.ReadAssembly(new MemoryStream(File.ReadAllBytes(Path.Combine(Out, name + ".dll"))));
+			return Read(Path.Combine(Out, name + ".dll"));
 		}
 
-		public static (int ExitCode, string Output) Exec(string file, string args)
+		// Reads an assembly from memory, so that its file stays free to be rewritten; its references resolve from its folder.
+		public static AssemblyDefinition Read(string path)
+		{
+			var resolver = new DefaultAssemblyResolver();
+			resolver.AddSearchDirectory(Path.GetDirectoryName(path));
+			return AssemblyDefinition.ReadAssembly(new MemoryStream(File.ReadAllBytes(path)), new ReaderParameters { AssemblyResolver = resolver });
+		}
+
+		// "Type" and "Type::Member" for every type (nested ones included) and its methods, fields, properties and events.
+		public static string[] Names(AssemblyDefinition assembly)
+		{
+			return assembly.MainModule.GetTypes().SelectMany(t => new[] { t.FullName }.Concat(
+				t.Methods.Cast<IMemberDefinition>().Concat(t.Fields).Concat(t.Properties).Concat(t.Events).Select(m => t.FullName + "::" + m.Name))).ToArray();
+		}
+
+		static (int ExitCode, string Output) Exec(string file, string args)
 		{
 			var info = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
 			using (var process = Process.Start(info))

@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Linq;
 using Mono.Cecil;
 using Xunit;
+using static AlreTro.Tests.Harness;
 
 namespace AlreTro.Tests
 {
@@ -13,8 +14,6 @@ public class Root { public void Run() { Helper.Help(); } }
 public static class Helper { public static void Help() { System.Console.WriteLine(1); } }
 public class Unused { }";
 
-		static string[] Types(AssemblyDefinition assembly) => assembly.MainModule.Types.Select(t => t.FullName).ToArray();
-
 		static string[] Methods(AssemblyDefinition assembly, string type) => assembly.MainModule.GetType(type).Methods.Select(m => m.Name).ToArray();
 
 		[Fact]
@@ -23,11 +22,11 @@ public class Unused { }";
 			using (var h = new Harness())
 			{
 				h.Compile("Game", Game);
-				var xml = h.Write("link.xml", "<linker><assembly fullname=\"Game\"><type fullname=\"Root\" /></assembly></linker>");
+				var xml = h.RootXml();
 
 				h.LinkOk($"-x={xml}");
 
-				var types = Types(h.Output("Game"));
+				var types = Names(h.Output("Game"));
 				Assert.Contains("Root", types);
 				Assert.Contains("Helper", types);
 				Assert.DoesNotContain("Unused", types);
@@ -52,7 +51,7 @@ public class Derived : Base { public Payload Field; public override void Act() {
 				h.LinkOk($"-x={xml}");
 
 				var game = h.Output("Game");
-				var types = Types(game);
+				var types = Names(game);
 				foreach (var kept in new[] { "Root", "MarkAttribute", "Base", "Derived", "Payload" })
 					Assert.Contains(kept, types);
 				Assert.DoesNotContain("NotUsed", types);
@@ -78,7 +77,7 @@ public class Derived : Base { public Payload Field; public override void Act() {
 
 				Assert.Equal(File.ReadAllBytes(Path.Combine(h.In, "Copied.dll")), File.ReadAllBytes(Path.Combine(h.Out, "Copied.dll")));
 				Assert.False(File.Exists(Path.Combine(h.Out, "Deleted.dll")));
-				Assert.Contains("Root", Types(h.Output("Game")));
+				Assert.Contains("Root", Names(h.Output("Game")));
 			}
 		}
 
@@ -88,7 +87,7 @@ public class Derived : Base { public Payload Field; public override void Act() {
 			using (var h = new Harness())
 			{
 				h.Compile("Game", Game);
-				var xml = h.Write("link.xml", "<linker><assembly fullname=\"Game\"><type fullname=\"Root\" /></assembly></linker>");
+				var xml = h.RootXml();
 
 				h.LinkOk($"-x={xml}", "--enable-report");
 
@@ -111,15 +110,15 @@ public class Derived : Base { public Payload Field; public override void Act() {
 			using (var h = new Harness())
 			{
 				h.Compile("Game", Game);
-				var xml = h.Write("link.xml", "<linker><assembly fullname=\"Game\"><type fullname=\"Root\" /></assembly></linker>");
+				var xml = h.RootXml();
 				var snapshots = Path.Combine(h.Dir, "snapshots");
 
 				h.LinkOk($"-x={xml}", "--enable-snapshot", $"--snapshot-out={snapshots}");
 
 				var snapshot = Directory.GetDirectories(snapshots).Single();
 				Assert.True(File.Exists(Path.Combine(snapshot, "input", "link.xml")));
-				Assert.Contains("Unused", Types(AssemblyDefinition.ReadAssembly(Path.Combine(snapshot, "input", "Game.dll"))));
-				Assert.DoesNotContain("Unused", Types(AssemblyDefinition.ReadAssembly(Path.Combine(snapshot, "output", "Game.dll"))));
+				Assert.Contains("Unused", Names(Read(Path.Combine(snapshot, "input", "Game.dll"))));
+				Assert.DoesNotContain("Unused", Names(Read(Path.Combine(snapshot, "output", "Game.dll"))));
 			}
 		}
 
@@ -128,11 +127,11 @@ public class Derived : Base { public Payload Field; public override void Act() {
 		{
 			using (var h = new Harness())
 			{
-				var example = Path.Combine(Harness.Repository, "stubs", "UnityEngine", "Example");
-				var result = h.Run($"-x={example}/link.xml -d={example}/bin/Debug/net48 -d={Harness.ClassLibraries} -o={h.Out}");
+				var example = Path.Combine(Repository, "stubs", "UnityEngine", "Example");
+				var result = h.Run($"-x={example}/link.xml -d={example}/bin/Debug/net48 -d={ClassLibraries} -o={h.Out}");
 
 				Assert.True(result.ExitCode == 0, result.Output);
-				var types = Types(h.Output("Game"));
+				var types = Names(h.Output("Game"));
 				Assert.Contains("Game.Player", types);
 				Assert.Contains("Game.Scoring", types);
 				Assert.Contains("Game.SaveSystem", types);

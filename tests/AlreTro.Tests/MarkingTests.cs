@@ -3,29 +3,13 @@ using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Xunit;
+using static AlreTro.Tests.Harness;
 
 namespace AlreTro.Tests
 {
 	// Root resolution steps and mark-step extensions, each through a linker run.
 	public class MarkingTests
 	{
-		// Type names and "Type::Method" names of an assembly.
-		static string[] Names(AssemblyDefinition assembly)
-		{
-			return assembly.MainModule.GetTypes().SelectMany(t => t.Methods.Select(m => t.FullName + "::" + m.Name).Prepend(t.FullName)).ToArray();
-		}
-
-		static string RootXml(Harness h, string type = "Root")
-		{
-			return h.Write("link.xml", $"<linker><assembly fullname=\"Game\"><type fullname=\"{type}\" /></assembly></linker>");
-		}
-
-		static void Mcs(string args)
-		{
-			var result = Harness.Exec("mcs", "-target:library -nowarn:169,414 " + args);
-			Assert.True(result.ExitCode == 0, result.Output);
-		}
-
 		[Fact]
 		public void PublicAssemblyRootsPublicAndFamilyMembersOnly()
 		{
@@ -77,7 +61,7 @@ static class Helper { public static void Help() {} } }");
 				var other = h.Write("other.xml", "<notlinker />");
 				var cs = h.Write("Game.cs", "public class Root {} public class ByResource {} public class Unused {}");
 				Mcs($"-out:{Path.Combine(h.In, "Game.dll")} -resource:{embedded},Game.xml -resource:{other},Other.xml {cs}");
-				var xml = RootXml(h);
+				var xml = h.RootXml();
 
 				h.LinkOk($"-x={xml}");
 				var game = h.Output("Game");
@@ -123,7 +107,7 @@ public static class Other { public static void Go() { } }");
 				h.UnityEngine();
 				h.Compile("Game", "public class Root {}");
 
-				h.LinkOk($"-x={RootXml(h)}");
+				h.LinkOk($"-x={h.RootXml()}");
 
 				var names = Names(h.Output("UnityEngine"));
 				Assert.Contains("UnityEngine.Debug::Log", names);
@@ -141,7 +125,7 @@ public static class Other { public static void Go() { } }");
 				h.Compile("UnityEngine", "namespace UnityEngine { public class Thing {} }");
 				h.Compile("Game", "public class Root {}");
 
-				h.LinkOk($"-x={RootXml(h)}", "--include-unity-engine");
+				h.LinkOk($"-x={h.RootXml()}", "--include-unity-engine");
 
 				Assert.DoesNotContain("UnityEngine.Thing", Names(h.Output("UnityEngine")));
 			}
@@ -159,7 +143,7 @@ namespace UnityEngine { public static class Debug { [UnityEngine.Scripting.Requi
 [assembly: TypeForwardedTo(typeof(UnityEngine.Debug))] [assembly: TypeForwardedTo(typeof(UnityEngine.AudioSource))]", "UnityEngine.CoreModule", "UnityEngine.AudioModule");
 				h.Compile("Game", "public class Root { public void Run() { UnityEngine.Debug.LogWarning(); } }", "UnityEngine", "UnityEngine.CoreModule");
 
-				h.LinkOk($"-x={RootXml(h)}", "--enable-engine-module-stripping");
+				h.LinkOk($"-x={h.RootXml()}", "--enable-engine-module-stripping");
 
 				Assert.Contains("UnityEngine.Debug::Log", Names(h.Output("UnityEngine.CoreModule")));
 				Assert.False(File.Exists(Path.Combine(h.Out, "UnityEngine.AudioModule.dll")));
@@ -181,7 +165,7 @@ public class Desc : ISubsystemDescriptor { public static void S() {} }
 public class Plain { public static void S() {} }
 public class Root { public void Run() { DerivedSub.S(); Desc.S(); Plain.S(); } }", "UnityEngine");
 
-				h.LinkOk($"-x={RootXml(h)}");
+				h.LinkOk($"-x={h.RootXml()}");
 
 				var names = Names(h.Output("Game"));
 				Assert.Contains("DerivedSub::.ctor", names);
@@ -202,7 +186,7 @@ public interface IPlain { void C(); }
 public class Impl : IComThing, IPlain { public void A() {} public void B() {} public void C() {} }
 public class Root { public object Run() { return new Impl(); } }");
 
-				h.LinkOk($"-x={RootXml(h)}", "--platform=WindowsDesktop");
+				h.LinkOk($"-x={h.RootXml()}", "--platform=WindowsDesktop");
 
 				var names = Names(h.Output("Game"));
 				Assert.Subset(names.ToHashSet(), new[] { "IComThing::A", "IComThing::B", "Impl::A", "Impl::B" }.ToHashSet());
@@ -218,7 +202,7 @@ public class Root { public object Run() { return new Impl(); } }");
 			{
 				h.Compile("Game", "public class Root { public void Run() { System.Net.WebRequest.Create(\"http://x\"); System.Linq.Enumerable.Empty<int>(); } }", "System", "System.Core");
 
-				h.LinkOk($"-x={RootXml(h)}", "-c=link", "-l=none");
+				h.LinkOk($"-x={h.RootXml()}", "-c=link", "-l=none");
 
 				Assert.Subset(Names(h.Output("mscorlib")).ToHashSet(), new[] { "System.Security.Cryptography.SHA1Managed::.ctor", "System.Security.Cryptography.DSASignatureFormatter::.ctor" }.ToHashSet());
 				Assert.Contains("System.Security.Cryptography.AesManaged::.ctor", Names(h.Output("System.Core")));
@@ -243,7 +227,7 @@ namespace System.Runtime.InteropServices { public class OutAttribute : System.At
 				var game = h.Write("Game.cs", "public class Root { public static bool Flag; public static int Run(int x) { return (ushort)x; } }");
 				Mcs($"-nostdlib -r:{mscorlib} -out:{Path.Combine(h.In, "Game.dll")} {game}");
 
-				h.LinkOk($"-x={RootXml(h)}", "-c=link", "-l=none");
+				h.LinkOk($"-x={h.RootXml()}", "-c=link", "-l=none");
 
 				var names = Names(h.Output("mscorlib"));
 				Assert.Contains("System.UInt16", names);
@@ -261,7 +245,7 @@ namespace System.Runtime.InteropServices { public class OutAttribute : System.At
 [SuppressUnmanagedCodeSecurity]
 public class Root { [SecuritySafeCritical, Obsolete] public void A() {} [PermissionSet(SecurityAction.Demand, Unrestricted = true)] public void B() {} }");
 
-				h.LinkOk($"-x={RootXml(h)}", "--strip-security");
+				h.LinkOk($"-x={h.RootXml()}", "--strip-security");
 
 				var root = h.Output("Game").MainModule.GetType("Root");
 				Assert.Empty(root.CustomAttributes);
@@ -278,10 +262,10 @@ public class Root { [SecuritySafeCritical, Obsolete] public void A() {} [Permiss
 			using (var h = new Harness())
 			{
 				h.Compile("Game", "public class Root {}");
-				var xml = RootXml(h);
+				var xml = h.RootXml();
 
 				h.LinkOk($"-x={xml}", "-c=link", "-l=west");
-				var west = AssemblyDefinition.ReadAssembly(Path.Combine(Harness.ClassLibraries, "I18N.West.dll"));
+				var west = Read(Path.Combine(ClassLibraries, "I18N.West.dll"));
 				Assert.Equal(Names(west), Names(h.Output("I18N.West")));
 				Assert.True(File.Exists(Path.Combine(h.Out, "I18N.dll")));
 				Assert.False(File.Exists(Path.Combine(h.Out, "I18N.CJK.dll")));

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Xunit;
 
@@ -8,15 +7,13 @@ namespace AlreTro.Tests
 {
 	public class OptionsTests
 	{
-		static readonly string Bin = Path.GetDirectoryName(new System.Uri(typeof(Harness).Assembly.CodeBase).LocalPath);
-
 		[Fact]
 		public void OptionFormsAndCustomStepsReachTheRun()
 		{
 			using (var h = new Harness())
 			{
 				foreach (var dll in new[] { "Mono.Linker.dll", "Mono.Cecil.dll" })
-					File.Copy(Path.Combine(Bin, dll), Path.Combine(h.In, dll));
+					File.Copy(Path.Combine(Harness.Bin, dll), Path.Combine(h.In, dll));
 				var steps = h.Compile("Steps", @"
 using Mono.Linker;
 public class Keeper : Mono.Linker.Steps.IStep
@@ -33,7 +30,7 @@ public class Writer : Mono.Linker.Steps.IStep
 					Directory.CreateDirectory(Path.Combine(h.Dir, dir));
 				File.Move(Path.Combine(h.In, "Game.dll"), Path.Combine(h.Dir, "b", "Game.dll"));
 				File.Move(Path.Combine(h.In, "Lib.dll"), Path.Combine(h.Dir, "c", "Lib.dll"));
-				var xml = h.Write("link.xml", "<linker><assembly fullname=\"Game\"><type fullname=\"Root\" /></assembly></linker>");
+				var xml = h.RootXml();
 				var output = Path.Combine(h.Dir, "o");
 
 				// Game is found only through the list form, Lib only through the long form; the output goes to --out.
@@ -44,7 +41,7 @@ public class Writer : Mono.Linker.Steps.IStep
 
 				Assert.True(File.Exists(Path.Combine(output, "Lib.dll")));
 				Assert.False(Directory.Exists(h.Out));
-				var game = AssemblyDefinition.ReadAssembly(new MemoryStream(File.ReadAllBytes(Path.Combine(output, "Game.dll")))).MainModule;
+				var game = Harness.Read(Path.Combine(output, "Game.dll")).MainModule;
 				Assert.NotNull(game.GetType("Extra"));
 				Assert.True(game.GetType("Root").Methods.Single(m => m.Name == "Run").IsFinal);
 				Assert.Equal("False", File.ReadAllText(output + ".txt"));
@@ -79,7 +76,7 @@ public class Writer : Mono.Linker.Steps.IStep
 			{
 				var cs = h.Write("Native.cs", "public static class Native { public static unsafe int Size() { return sizeof(System.IntPtr); } public static object Make() { return new System.Collections.Specialized.BitVector32(1); } }");
 				var native = Path.Combine(h.In, "Native.dll");
-				Assert.Equal(0, Harness.Exec("mcs", $"-unsafe -target:library -out:{native} {cs}").ExitCode);
+				Harness.Mcs($"-unsafe -out:{native} {cs}");
 
 				h.LinkOk("-a=" + native, "--dotnetprofile=unityaot", "--include-profile-descriptors", "-p=link,System", "--architecture=x86", "--enable-feature=ArchitectureFixing");
 

@@ -3,6 +3,7 @@ using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Xunit;
+using static AlreTro.Tests.Harness;
 
 namespace AlreTro.Tests
 {
@@ -13,13 +14,6 @@ namespace AlreTro.Tests
 		{
 			h.Compile("Lib", "namespace Lib { " + lib + " public class Used { public static void Call() {} } }", references);
 			return "-a=" + h.Compile("App", "public static class App { public static void Run() { Lib.Used.Call(); } }", "Lib");
-		}
-
-		// "Type" and "Type::Member" for every type and member.
-		static string[] Names(AssemblyDefinition assembly)
-		{
-			return assembly.MainModule.GetTypes().SelectMany(t => new[] { t.FullName }.Concat(
-				t.Methods.Cast<IMemberDefinition>().Concat(t.Fields).Concat(t.Properties).Concat(t.Events).Select(m => t.FullName + "::" + m.Name))).ToArray();
 		}
 
 		[Fact]
@@ -84,7 +78,7 @@ public class MyTests
 
 				h.LinkOk(app, "--no-sweep");
 
-				Assert.Equal(Names(AssemblyDefinition.ReadAssembly(Path.Combine(h.In, "Lib.dll"))), Names(h.Output("Lib")));
+				Assert.Equal(Names(Read(Path.Combine(h.In, "Lib.dll"))), Names(h.Output("Lib")));
 			}
 		}
 
@@ -140,7 +134,7 @@ public class Player : UnityEngine.MonoBehaviour
 				foreach (var kept in new[] { "KeptMethod", "keptField", "KeptProp", "get_KeptProp", "set_KeptProp", "KeptEvent", "add_KeptEvent", "remove_KeptEvent" })
 					Assert.Contains("Lib.Members::" + kept, names);
 				Assert.Contains("Lib.WholeType::.ctor", names);
-				Assert.Empty(names.Where(n => n.Contains("Dropped") || n.Contains("dropped")));
+				Assert.DoesNotContain(names, n => n.Contains("Dropped") || n.Contains("dropped"));
 			}
 		}
 
@@ -192,9 +186,7 @@ class Square : Lib.Shape { public override int Area() { return 4; } }", "Lib", "
 				var app = Names(h.Output("App"));
 				Assert.Contains("Runner::Go", app);
 				Assert.Contains("Square::Area", app);
-				var resolver = new DefaultAssemblyResolver();
-				resolver.AddSearchDirectory(h.Out);
-				var run = AssemblyDefinition.ReadAssembly(Path.Combine(h.Out, "App.dll"), new ReaderParameters { AssemblyResolver = resolver }).MainModule.GetType("App").Methods.Single(m => m.Name == "Run");
+				var run = h.Output("App").MainModule.GetType("App").Methods.Single(m => m.Name == "Run");
 				Assert.All(run.Body.Instructions.Select(i => i.Operand).OfType<MethodReference>().Where(m => m.DeclaringType.Name != "Absent"), m => Assert.NotNull(m.Resolve()));
 			}
 		}
@@ -209,7 +201,7 @@ class Square : Lib.Shape { public override int Area() { return 4; } }", "Lib", "
 				winmd.MainModule.Types.Add(new TypeDefinition("Windows.Foundation", "Uri", TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.WindowsRuntime, winmd.MainModule.TypeSystem.Object));
 				winmd.Write(Path.Combine(h.In, "Windows.winmd"));
 				var app = "-a=" + h.Compile("App", "public static class App { public static void Run() { new System.Collections.Specialized.StringCollection(); } }", "System") + " --skip-unresolved";
-				var system = AssemblyDefinition.ReadAssembly(Path.Combine(Harness.ClassLibraries, "System.dll")).MainModule.GetType("System.Uri").Methods.Count;
+				var system = Read(Path.Combine(ClassLibraries, "System.dll")).MainModule.GetType("System.Uri").Methods.Count;
 
 				h.LinkOk(app, "-a=" + Path.Combine(h.In, "Windows.winmd"), "-p=link,System", "--rule-set=aggressive");
 				Assert.Equal(system, h.Output("System").MainModule.GetType("System.Uri").Methods.Count);

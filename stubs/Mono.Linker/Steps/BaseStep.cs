@@ -12,8 +12,6 @@ namespace Mono.Linker.Steps
 
 		public AnnotationStore Annotations => Context.Annotations;
 
-		public Tracer Tracer => Context.Tracer;
-
 		public void Process(LinkContext context)
 		{
 			Context = context;

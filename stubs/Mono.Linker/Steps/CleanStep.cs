@@ -10,8 +10,7 @@ namespace Mono.Linker.Steps
 		{
 			foreach (var assembly in Context.GetAssemblies())
 			{
-				var action = Annotations.GetAction(assembly);
-				if (action != AssemblyAction.Link && action != AssemblyAction.AddBypassNGenUsed)
+				if (!SweepStep.IsSwept(Annotations.GetAction(assembly)))
 					continue;
 				foreach (var type in assembly.MainModule.GetTypes())
 				{

@@ -193,8 +193,7 @@ namespace Mono.Linker.Steps
 
 		private bool IsSwept(ModuleDefinition module)
 		{
-			var action = Annotations.GetAction(module.Assembly);
-			return action == AssemblyAction.Link || action == AssemblyAction.AddBypassNGenUsed;
+			return SweepStep.IsSwept(Annotations.GetAction(module.Assembly));
 		}
 
 		protected virtual void ProcessMethod(MethodDefinition method)

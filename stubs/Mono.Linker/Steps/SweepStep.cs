@@ -12,15 +12,16 @@ namespace Mono.Linker.Steps
 		// Removals wait until every assembly is decided, so references into other swept assemblies still resolve.
 		private readonly List<Action> _removals = new List<Action>();
 
+		internal static bool IsSwept(AssemblyAction action)
+		{
+			return action == AssemblyAction.Link || action == AssemblyAction.AddBypassNGenUsed;
+		}
+
 		protected override void Process()
 		{
 			var assemblies = Context.GetAssemblies();
-			foreach (var assembly in assemblies)
-			{
-				var action = Annotations.GetAction(assembly);
-				if (action == AssemblyAction.Link || action == AssemblyAction.AddBypassNGenUsed)
-					SweepAssembly(assembly);
-			}
+			foreach (var assembly in assemblies.Where(a => IsSwept(Annotations.GetAction(a))))
+				SweepAssembly(assembly);
 			var deleted = new HashSet<string>(assemblies.Where(a => Annotations.GetAction(a) == AssemblyAction.Delete).Select(a => a.Name.Name));
 			// A copied assembly that refers to a deleted one is saved without those references.
 			foreach (var assembly in assemblies.Where(a => Annotations.GetAction(a) == AssemblyAction.Copy && a.Modules.Any(m => m.AssemblyReferences.Any(r => deleted.Contains(r.Name)))))

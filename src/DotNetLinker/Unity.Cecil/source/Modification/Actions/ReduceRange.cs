@@ -10,6 +10,7 @@ namespace AlreTro.Modification.Actions
 	{
 		private readonly InstructionRange _range;
 		private readonly ReplacementInstruction _replacement;
+		// the caller's own instance, when given
 		private readonly Instruction _replacementInstruction;
 
 		private ReduceRange(InstructionRange range, ReplacementInstruction replacement, Instruction replacementInstruction)
@@ -44,10 +45,7 @@ namespace AlreTro.Modification.Actions
 		public void Apply(MethodDefinition method)
 		{
 			var processor = new SmartILProcessor(method.Body);
-			if (_replacementInstruction != null)
-				processor.ReduceRange(_range, _replacementInstruction);
-			else
-				processor.ReduceRange(_range, _replacement);
+			processor.ReduceRange(_range, _replacementInstruction ?? processor.Create(_replacement));
 		}
 	}
 }
