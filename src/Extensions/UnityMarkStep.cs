@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Mono.Cecil;
 using Mono.Linker;
 using Mono.Linker.Steps;
@@ -81,6 +82,10 @@ namespace AlreTro.Steps
         {
             foreach (var extension in _extensions)
                 extension.DoAdditionalTypeProcessing(type);
+
+            // Stubbed methods stay with their type (see UnitySweepStep): what their signatures name is kept, their bodies only parsed when used.
+            foreach (var method in type.Methods.Where(m => Annotations.GetStubAction(m) != StubAction.None))
+                ProcessMethod(method);
         }
 
         protected override void DoAdditionalMethodProcessing(MethodDefinition method)

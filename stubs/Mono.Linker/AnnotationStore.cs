@@ -9,6 +9,7 @@ namespace Mono.Linker
 	{
 		private readonly LinkContext _context;
 		protected readonly HashSet<IMetadataTokenProvider> marked = new HashSet<IMetadataTokenProvider>();
+		private readonly HashSet<CustomAttribute> _markedAttributes = new HashSet<CustomAttribute>();
 		private readonly HashSet<IMetadataTokenProvider> processed = new HashSet<IMetadataTokenProvider>();
 		protected readonly Dictionary<AssemblyDefinition, AssemblyAction> assembly_actions = new Dictionary<AssemblyDefinition, AssemblyAction>();
 		protected readonly Dictionary<MethodDefinition, MethodAction> method_actions = new Dictionary<MethodDefinition, MethodAction>();
@@ -67,6 +68,16 @@ namespace Mono.Linker
 		public bool IsMarked(IMetadataTokenProvider provider)
 		{
 			return marked.Contains(provider);
+		}
+
+		public void Mark(CustomAttribute attribute)
+		{
+			_markedAttributes.Add(attribute);
+		}
+
+		public bool IsMarked(CustomAttribute attribute)
+		{
+			return _markedAttributes.Contains(attribute);
 		}
 
 		public void Processed(IMetadataTokenProvider provider)

@@ -55,8 +55,9 @@ namespace Mono.Linker
 		{
 			if (!File.Exists(name))
 				return Resolve(new AssemblyNameReference(name, new Version()));
+			// Read only: whoever roots the file registers it.
 			var assembly = Resolver.CacheAssembly(AssemblyDefinition.ReadAssembly(name, ReaderParameters));
-			RegisterAssembly(assembly);
+			SafeReadSymbols(assembly);
 			return assembly;
 		}
 

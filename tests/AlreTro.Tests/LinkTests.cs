@@ -44,7 +44,7 @@ public class UnusedAttribute : System.Attribute { }
 public class Payload { }
 public class Base { public virtual void Act() { } public virtual void Idle() { } }
 public class Derived : Base { public Payload Field; public override void Act() { } public override void Idle() { } }
-[Mark] public class Root { public void Run() { var d = new Derived(); d.Field = null; Base b = d; b.Act(); } public void Other() { } }
+[Mark, System.Diagnostics.DebuggerDisplay(""{Other}"")] public class Root { public void Run() { var d = new Derived(); d.Field = null; Base b = d; b.Act(); } public void Other() { } }
 [Unused] public class NotUsed { }");
 				var xml = h.Write("link.xml", "<linker><assembly fullname=\"Game\"><type fullname=\"Root\"><method name=\"Run\" /></type></assembly></linker>");
 
@@ -60,6 +60,8 @@ public class Derived : Base { public Payload Field; public override void Act() {
 				Assert.Contains("Act", Methods(game, "Derived"));
 				Assert.DoesNotContain("Idle", Methods(game, "Derived"));
 				Assert.Single(game.MainModule.GetType("Derived").Fields);
+				// The mark step refuses debugger attributes without --keep-debug-members, though mscorlib keeps their type.
+				Assert.Equal(new[] { "MarkAttribute" }, game.MainModule.GetType("Root").CustomAttributes.Select(a => a.AttributeType.Name));
 			}
 		}
 
@@ -78,6 +80,26 @@ public class Derived : Base { public Payload Field; public override void Act() {
 				Assert.Equal(File.ReadAllBytes(Path.Combine(h.In, "Copied.dll")), File.ReadAllBytes(Path.Combine(h.Out, "Copied.dll")));
 				Assert.False(File.Exists(Path.Combine(h.Out, "Deleted.dll")));
 				Assert.Contains("Root", Names(h.Output("Game")));
+			}
+		}
+
+		[Fact]
+		public void DroppedFacadeLeavesReferencesToTheAssemblyThatDefinesTheType()
+		{
+			using (var h = new Harness())
+			{
+				const string fwd = "namespace FNs { public class Fwd { public static int Get() { return 1; } } }";
+				h.Compile("Facade", fwd);
+				var app = h.Compile("App", "public static class App { public static int Run() { return FNs.Fwd.Get(); } }", "Facade");
+				h.Compile("Real", fwd);
+				h.Compile("Facade", "[assembly: System.Runtime.CompilerServices.TypeForwardedTo(typeof(FNs.Fwd))]", "Real");
+
+				h.LinkOk("-a=" + app, "--disable-keep-facades");
+
+				Assert.False(File.Exists(Path.Combine(h.Out, "Facade.dll")));
+				var reference = h.Output("App").MainModule.GetTypeReferences().Single(t => t.FullName == "FNs.Fwd");
+				Assert.Equal("Real", reference.Scope.Name);
+				Assert.NotNull(reference.Resolve());
 			}
 		}
 

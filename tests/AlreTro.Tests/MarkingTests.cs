@@ -82,11 +82,12 @@ static class Helper { public static void Help() {} } }");
 			{
 				h.Compile("Game", @"
 public class Root { public void Run() { Game.Work(); Game.Used(); } }
-public static class Game { public static void Work() { Helper.Help(); } public static void Used() { Other.Go(); } }
+public static class Game { public static void Work() { Helper.Help(); } public static void Used() { Other.Go(); } public static Ret Spare(Arg a) { Helper.Help(); return null; } }
 public static class Helper { public static void Help() { } }
-public static class Other { public static void Go() { } }");
+public static class Other { public static void Go() { } }
+public class Ret { } public class Arg { }");
 				var xml = h.Write("link.xml", @"<linker><assembly fullname=""Game""><type fullname=""Root"" /><type fullname=""Game"">
-<method name=""Work"" stub=""force"" /><method signature=""System.Void Used()"" stub=""ifnotused"" /></type></assembly></linker>");
+<method name=""Work"" stub=""force"" /><method signature=""System.Void Used()"" stub=""ifnotused"" /><method name=""Spare"" stub=""ifnotused"" /></type></assembly></linker>");
 
 				h.LinkOk($"-x={xml}");
 
@@ -94,6 +95,11 @@ public static class Other { public static void Go() { } }");
 				var work = game.MainModule.GetType("Game").Methods.Single(m => m.Name == "Work");
 				Assert.Equal(new[] { OpCodes.Ldstr, OpCodes.Newobj, OpCodes.Throw }, work.Body.Instructions.Select(i => i.OpCode));
 				Assert.Equal("System.Exception", ((MethodReference)work.Body.Instructions[1].Operand).DeclaringType.FullName);
+				// A stubbed method that nothing calls stays, stubbed, with the types of its signature.
+				var spare = game.MainModule.GetType("Game").Methods.Single(m => m.Name == "Spare");
+				Assert.Equal(new[] { OpCodes.Ldstr, OpCodes.Newobj, OpCodes.Throw }, spare.Body.Instructions.Select(i => i.OpCode));
+				Assert.NotNull(game.MainModule.GetType("Ret"));
+				Assert.NotNull(game.MainModule.GetType("Arg"));
 				Assert.Null(game.MainModule.GetType("Helper"));
 				Assert.NotNull(game.MainModule.GetType("Other"));
 			}

@@ -17,7 +17,7 @@ namespace AlreTro.Tests
 		}
 
 		[Fact]
-		public void IncludeDirectoryRootsTheTestMethodsOfTestAssembliesAndSkipsPlainOnes()
+		public void IncludeDirectoryLoadsTestAndAlwaysLinkedAssembliesAndSkipsPlainOnes()
 		{
 			using (var h = new Harness())
 			{
@@ -29,7 +29,10 @@ public class MyTests
 	static void Helper() {}
 	public void NotATest() {}
 }", "nunit.framework");
-				h.Compile("Plain", "public class PlainThing { public void M() {} }");
+				h.Compile("Always", @"[assembly: UnityEngine.Scripting.AlwaysLinkAssembly]
+namespace UnityEngine.Scripting { public class AlwaysLinkAssemblyAttribute : System.Attribute {} public class PreserveAttribute : System.Attribute {} }
+[UnityEngine.Scripting.Preserve] public class Kept {}");
+				h.Compile("Plain", "public class PreserveAttribute : System.Attribute {} [Preserve] public class PlainThing { public void M() {} }");
 
 				h.LinkOk($"--include-directory={h.In}", "-x=" + h.Write("empty.xml", "<linker/>"));
 
@@ -38,7 +41,8 @@ public class MyTests
 				Assert.Contains("MyTests::Helper", names);
 				Assert.Contains("MyTests::.ctor", names);
 				Assert.DoesNotContain("MyTests::NotATest", names);
-				// Not rooted as a whole, as -a would.
+				Assert.Contains("Kept", Names(h.Output("Always")));
+				// Neither a test nor an always-linked assembly: not loaded, so its [Preserve] roots nothing.
 				Assert.False(File.Exists(Path.Combine(h.Out, "Plain.dll")));
 			}
 		}

@@ -339,6 +339,7 @@ namespace Mono.Linker.Steps
 
 		protected void MarkCustomAttribute(CustomAttribute ca)
 		{
+			Annotations.Mark(ca);
 			MarkMethod(ca.Constructor);
 			foreach (var argument in ca.ConstructorArguments)
 				MarkArgument(argument);

@@ -35,6 +35,7 @@ namespace Mono.Linker.Steps
 		protected override void Process()
 		{
 			var assembly = _assembly ?? Context.Resolve(_file);
+			Context.RegisterAssembly(assembly);
 			var all = _rootVisibility == RootVisibility.Any;
 			foreach (var type in assembly.Modules.SelectMany(m => m.GetTypes()).Where(t => all || IsVisible(t)))
 			{

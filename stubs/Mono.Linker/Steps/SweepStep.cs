@@ -30,6 +30,13 @@ namespace Mono.Linker.Steps
 			{
 				foreach (var module in assembly.Modules)
 				{
+					// Type references through a deleted assembly (a facade's forwarders) point at the assembly that defines the type.
+					foreach (var reference in module.GetTypeReferences().Where(t => !t.IsNested && t.Scope is AssemblyNameReference && deleted.Contains(t.Scope.Name)).ToList())
+					{
+						var type = reference.Resolve();
+						if (type != null)
+							reference.Scope = module.ImportReference(type).Scope;
+					}
 					RemoveWhere(module.AssemblyReferences, r => deleted.Contains(r.Name));
 					RemoveWhere(module.ExportedTypes, t => t.Scope is AssemblyNameReference && deleted.Contains(t.Scope.Name));
 				}
@@ -61,7 +68,7 @@ namespace Mono.Linker.Steps
 			{
 				SweepTypes(type.NestedTypes);
 				RemoveWhere(type.Fields, f => !Annotations.IsMarked(f));
-				RemoveWhere(type.Methods, m => !Annotations.IsMarked(m));
+				RemoveWhere(type.Methods, ShouldRemove);
 				RemoveWhere(type.Properties, p => !Annotations.IsMarked(p));
 				RemoveWhere(type.Events, e => !Annotations.IsMarked(e));
 				RemoveWhere(type.Interfaces, IsRemovedInterface);
@@ -82,6 +89,11 @@ namespace Mono.Linker.Steps
 			}
 		}
 
+		protected virtual bool ShouldRemove(MethodDefinition method)
+		{
+			return !Annotations.IsMarked(method);
+		}
+
 		private bool IsRemovedInterface(InterfaceImplementation implementation)
 		{
 			if (Annotations.IsMarked(implementation))
@@ -90,15 +102,11 @@ namespace Mono.Linker.Steps
 			return type != null && !Annotations.IsMarked(type);
 		}
 
-		// An attribute stays when its constructor was marked (or lives where it cannot be resolved).
+		// An attribute stays when the mark step kept that instance.
 		private void SweepAttributes(ICustomAttributeProvider provider)
 		{
 			if (provider.HasCustomAttributes)
-				RemoveWhere(provider.CustomAttributes, ca =>
-				{
-					var constructor = ca.Constructor.Resolve();
-					return constructor != null && !Annotations.IsMarked(constructor);
-				});
+				RemoveWhere(provider.CustomAttributes, ca => !Annotations.IsMarked(ca));
 		}
 
 		private void RemoveWhere<T>(Collection<T> items, Func<T, bool> predicate)
