@@ -51,7 +51,7 @@ namespace AlreTro
                     var impl = PossibleImplementationsOf(methodDefinition).ToArray();
                     if (impl.Count() == 1)
                     {
-                        var theImplementation = impl.Single();
+                        var theImplementation = method.Module.ImportReference(impl.Single());
                         if (instruction.Operand != theImplementation)
                             instruction.Operand = theImplementation;
                         _virtualCallsRemoved++;

@@ -35,6 +35,7 @@ public class Subject
 	public int Gets(Holder h) { return h.Field; }
 	public void Sets() { SetOwn(3); }
 	public int Compares() { int a = 1; System.Console.WriteLine(a == 2); return a; }
+	public uint ComparesUnsigned() { uint a = 4294967294; System.Console.WriteLine(a > 20); return a; }
 	public int Branches() { int a = 1; if (a == 2) System.Console.WriteLine(7); return a; }
 	public void Stores() { int a = 1; }
 	public void EmptyBranches(bool f, int a, int b) { if (f) { } if (a == b) { } }
@@ -75,6 +76,7 @@ public class Unused { public void CallsEmpty() { Empty.Nothing(); } }");
 		[InlineData("InlineGetters", "Gets", "ldarg.1 callvirt ret", "ldarg.1 ldfld ret")]
 		[InlineData("InlineSetters", "Sets", "ldarg.0 ldc.i4.3 call ret", "ldarg.0 ldc.i4.3 stfld ret")]
 		[InlineData("ConstantCompareReduction", "Compares", "ldc.i4.1 stloc.0 ldloc.0 ldc.i4.2 ceq call ldloc.0 ret locals:1", "ldc.i4.1 stloc.0 ldc.i4.0 call ldloc.0 ret locals:1")]
+		[InlineData("ConstantCompareReduction", "ComparesUnsigned", "ldc.i4.s stloc.0 ldloc.0 ldc.i4.s cgt.un call ldloc.0 ret locals:1", "ldc.i4.s stloc.0 ldc.i4.1 call ldloc.0 ret locals:1")]
 		[InlineData("UnreachableBranchRemoval", "Branches", "ldc.i4.1 stloc.0 ldloc.0 ldc.i4.2 bne.un ldc.i4.7 call ldloc.0 ret locals:1", "ldc.i4.1 stloc.0 ldloc.0 ret locals:1")]
 		[InlineData("CleanupStrandedUnusedStores", "Stores", "ldc.i4.1 stloc.0 ret locals:1", "ret")]
 		[InlineData("CleanupEmptyBranches", "EmptyBranches", "ldarg.1 brfalse ldarg.2 ldarg.3 bne.un ret", "ldarg.1 pop ret")]
@@ -114,7 +116,7 @@ public class Unused { public void CallsEmpty() { Empty.Nothing(); } }");
 			// Unused.CallsEmpty is edited too, then swept: it is processed, but neither listed nor counted.
 			Assert.Contains("System.Void Unused::CallsEmpty()", log.Substring(log.IndexOf("Processed Methods")));
 			Assert.DoesNotContain("Modified : System.Void Unused::CallsEmpty()", log);
-			Assert.Matches(@"Net Instructions Removed = -?16\r?\n", log);
+			Assert.Matches(@"Net Instructions Removed = -?18\r?\n", log);
 		}
 
 		[Fact]

@@ -24,8 +24,9 @@ public class Writer : Mono.Linker.Steps.IStep
 {
 	public void Process(LinkContext context) { System.IO.File.WriteAllText(context.OutputDirectory + "".txt"", System.IO.File.Exists(context.OutputDirectory + ""/Game.dll"").ToString()); }
 }", "Mono.Linker", "Mono.Cecil");
-				h.Compile("Lib", "public class Lib { public static void Call() {} }");
-				h.Compile("Game", "public class Root { public virtual void Run() { Lib.Call(); } } public class Extra {}", "Lib");
+				h.Compile("Lib", @"public class Lib { public static void Call() {} } public class LibLonely { public virtual int V() { return 1; } }
+public abstract class LibShape { public abstract int Area(); } public class Square : LibShape { public override int Area() { return 4; } }");
+				h.Compile("Game", "public class Root { public virtual void Run() { Lib.Call(); new LibLonely().V(); LibShape s = new Square(); s.Area(); } } public class Extra {}", "Lib");
 				foreach (var dir in new[] { "a", "b", "c" })
 					Directory.CreateDirectory(Path.Combine(h.Dir, dir));
 				File.Move(Path.Combine(h.In, "Game.dll"), Path.Combine(h.Dir, "b", "Game.dll"));
@@ -35,7 +36,7 @@ public class Writer : Mono.Linker.Steps.IStep
 
 				// Game is found only through the list form, Lib only through the long form; the output goes to --out.
 				// Keeper (before UnityMarkStep) keeps Extra, Writer (before the output step) finds no Game.dll yet,
-				// DevirtualizeStep seals the virtual method nothing overrides.
+				// DevirtualizeStep seals the virtual method nothing overrides and calls Lib's only implementations directly.
 				h.LinkOk($"-x={xml}", $"-d={h.Dir}/a,{h.Dir}/b", $"--search-directory={h.Dir}/c", "--out", output,
 					"-s=AlreTro.DevirtualizeStep", $"\"--custom-step=UnityMarkStep:Keeper, {steps}\"", $"\"--custom-step=Writer, {steps}\"");
 
@@ -43,7 +44,9 @@ public class Writer : Mono.Linker.Steps.IStep
 				Assert.False(Directory.Exists(h.Out));
 				var game = Harness.Read(Path.Combine(output, "Game.dll")).MainModule;
 				Assert.NotNull(game.GetType("Extra"));
-				Assert.True(game.GetType("Root").Methods.Single(m => m.Name == "Run").IsFinal);
+				var run = game.GetType("Root").Methods.Single(m => m.Name == "Run");
+				Assert.True(run.IsFinal);
+				Assert.Contains("System.Int32 Square::Area()", run.Body.Instructions.Select(i => i.Operand?.ToString()));
 				Assert.Equal("False", File.ReadAllText(output + ".txt"));
 			}
 		}
