@@ -44,7 +44,7 @@ namespace AlreTro
                     if (methodDefinition == null)
                     {
                         _context.LogMessage("Unable to resolve: " + methodCalled);
-                        break;
+                        continue;
                     }
                     if (!InvokingThisMethodCausesDynamicDispatch(methodDefinition))
                         continue;
@@ -100,7 +100,7 @@ namespace AlreTro
 
         private static IEnumerable<MethodDefinition> MethodsIn(IEnumerable<AssemblyDefinition> assemblies)
         {
-            return assemblies.SelectMany(a => a.MainModule.Types).SelectMany(t => t.Methods);
+            return assemblies.SelectMany(a => a.MainModule.GetTypes()).SelectMany(t => t.Methods);
         }
     }
 }

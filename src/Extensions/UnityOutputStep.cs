@@ -23,7 +23,7 @@ namespace AlreTro.Steps
         {
             base.DeleteAssembly(assembly, directory);
 
-            if (File.Exists(GetAssemblyFileName(assembly, directory)) && assembly.MainModule.MetadataKind == MetadataKind.WindowsMetadata)
+            if (File.Exists(Path.ChangeExtension(GetAssemblyFileName(assembly, directory), ".dll")) && assembly.MainModule.MetadataKind == MetadataKind.WindowsMetadata)
             {
                 File.Delete(Path.ChangeExtension(GetAssemblyFileName(assembly, directory), ".dll"));
             }

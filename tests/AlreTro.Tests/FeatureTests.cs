@@ -24,21 +24,29 @@ namespace AlreTro.Tests
 				var dll = H.Compile("Game", @"
 public static class Empty { public static void Nothing() { } }
 public class Cctor { static int s; static Cctor() { s = System.Environment.TickCount; } public static void Nothing() { } }
-public class Holder { int field; public int Field { get { return field; } } public static int Five() { return 5; } }
+public class DerivedCctor : Cctor { static int t; static DerivedCctor() { t = System.Environment.TickCount; } public static void Idle() { } }
+public abstract class Shape { public abstract void Draw(); }
+public class Blank : Shape { public override void Draw() { } }
+public class Dot : Blank { public override void Draw() { System.Console.WriteLine(1); } }
+public class Holder { int field; protected internal int shared; public int Field { get { return field; } } public int Shared { get { return shared; } } public static int Five() { return 5; } }
 public class Subject
 {
 	int own;
 	public void SetOwn(int v) { own = v; }
 	public void CallsEmpty() { Empty.Nothing(); }
 	public void CallsCctorTwice() { Cctor.Nothing(); Cctor.Nothing(); }
+	public void CallsDerivedCctorTwice() { DerivedCctor.Idle(); DerivedCctor.Idle(); }
+	public void CallsOverridden(Shape s) { s.Draw(); }
 	public int Inlines() { return Holder.Five(); }
 	public int Gets(Holder h) { return h.Field; }
+	public int GetsShared(Holder h) { return h.Shared; }
 	public void Sets() { SetOwn(3); }
 	public int Compares() { int a = 1; System.Console.WriteLine(a == 2); return a; }
 	public uint ComparesUnsigned() { uint a = 4294967294; System.Console.WriteLine(a > 20); return a; }
 	public int Branches() { int a = 1; if (a == 2) System.Console.WriteLine(7); return a; }
 	public void Stores() { int a = 1; }
 	public void EmptyBranches(bool f, int a, int b) { if (f) { } if (a == b) { } }
+	public void EmptyBranchesMerged(bool f, int a, int b) { if ((f ? a : b) == b) { } }
 	public void Locals() { int a; int b = 2; System.Console.WriteLine(b); }
 	public void Scope() { try { System.Console.WriteLine(1); } finally { } }
 	public int Size() { return 0; }
@@ -80,6 +88,7 @@ public class Unused { public void CallsEmpty() { Empty.Nothing(); } }");
 		[InlineData("UnreachableBranchRemoval", "Branches", "ldc.i4.1 stloc.0 ldloc.0 ldc.i4.2 bne.un ldc.i4.7 call ldloc.0 ret locals:1", "ldc.i4.1 stloc.0 ldloc.0 ret locals:1")]
 		[InlineData("CleanupStrandedUnusedStores", "Stores", "ldc.i4.1 stloc.0 ret locals:1", "ret")]
 		[InlineData("CleanupEmptyBranches", "EmptyBranches", "ldarg.1 brfalse ldarg.2 ldarg.3 bne.un ret", "ldarg.1 pop ret")]
+		[InlineData("CleanupEmptyBranches", "EmptyBranchesMerged", "ldarg.1 brfalse ldarg.2 br ldarg.3 ldarg.3 bne.un ret", "ldarg.1 brfalse ldarg.2 br ldarg.3 ldarg.3 pop pop ret")]
 		[InlineData("CleanupUnusedLocals", "Locals", "ldc.i4.2 stloc.1 ldloc.1 call ret locals:2", "ldc.i4.2 stloc.0 ldloc.0 call ret locals:1")]
 		[InlineData("EmptyScopeRemoval", "Scope", "ldc.i4.1 call leave endfinally ret try:1", "ldc.i4.1 call ret")]
 		[InlineData("ArchitectureFixing", "Size", "sizeof ret", "ldc.i4.8 ret")]
@@ -93,19 +102,26 @@ public class Unused { public void CallsEmpty() { Empty.Nothing(); } }");
 			Assert.Contains($"Modified : {edit}{Environment.NewLine}  Feature : {feature}{Environment.NewLine}", log);
 		}
 
-		[Fact]
-		public void CallThatCouldFirstTriggerAStaticConstructorStays()
+		// The first call may run Cctor's static constructor: it stays; the second one cannot and goes. The second call of
+		// DerivedCctor may still be the first to run its base's (Cctor's), and Shape.Draw may reach Dot's non-empty override.
+		[Theory]
+		[InlineData("CallsCctorTwice", "call call ret", "call ret")]
+		[InlineData("CallsDerivedCctorTwice", "call call ret", "call call ret")]
+		[InlineData("CallsOverridden", "ldarg.1 callvirt ret", "ldarg.1 callvirt ret")]
+		public void CallThatCouldRunMoreThanAnEmptyBodyStays(string method, string before, string after)
 		{
-			// The first call may run Cctor's static constructor: it stays; the second one cannot and goes.
-			Assert.Equal("call call ret", Describe(_linked.Before, "CallsCctorTwice"));
-			Assert.Equal("call ret", Describe(_linked.After, "CallsCctorTwice"));
+			Assert.Equal(before, Describe(_linked.Before, method));
+			Assert.Equal(after, Describe(_linked.After, method));
 		}
 
 		[Fact]
 		public void InliningAPrivateFieldOfAnotherTypeMakesItPublicWhenAllowed()
 		{
-			Assert.True(_linked.Before.Module.GetType("Holder").Fields.Single().IsPrivate);
-			Assert.True(_linked.After.Module.GetType("Holder").Fields.Single().IsPublic);
+			Assert.True(_linked.Before.Module.GetType("Holder").Fields.Single(f => f.Name == "field").IsPrivate);
+			Assert.True(_linked.After.Module.GetType("Holder").Fields.Single(f => f.Name == "field").IsPublic);
+			// A protected internal field is visible to the whole module: GetsShared reads it as it stands.
+			Assert.Equal("ldarg.1 ldfld ret", Describe(_linked.After, "GetsShared"));
+			Assert.True(_linked.After.Module.GetType("Holder").Fields.Single(f => f.Name == "shared").IsFamilyOrAssembly);
 		}
 
 		[Fact]
@@ -116,7 +132,7 @@ public class Unused { public void CallsEmpty() { Empty.Nothing(); } }");
 			// Unused.CallsEmpty is edited too, then swept: it is processed, but neither listed nor counted.
 			Assert.Contains("System.Void Unused::CallsEmpty()", log.Substring(log.IndexOf("Processed Methods")));
 			Assert.DoesNotContain("Modified : System.Void Unused::CallsEmpty()", log);
-			Assert.Matches(@"Net Instructions Removed = -?18\r?\n", log);
+			Assert.Matches(@"Net Instructions Removed = -?17\r?\n", log);
 		}
 
 		[Fact]

@@ -26,7 +26,7 @@ public class Writer : Mono.Linker.Steps.IStep
 }", "Mono.Linker", "Mono.Cecil");
 				h.Compile("Lib", @"public class Lib { public static void Call() {} } public class LibLonely { public virtual int V() { return 1; } }
 public abstract class LibShape { public abstract int Area(); } public class Square : LibShape { public override int Area() { return 4; } }");
-				h.Compile("Game", "public class Root { public virtual void Run() { Lib.Call(); new LibLonely().V(); LibShape s = new Square(); s.Area(); } } public class Extra {}", "Lib");
+				h.Compile("Game", "public class Root { public class Inner { public virtual int W() { return 2; } } public virtual void Run() { Lib.Call(); new LibLonely().V(); LibShape s = new Square(); s.Area(); new Inner().W(); } } public class Extra {}", "Lib");
 				foreach (var dir in new[] { "a", "b", "c" })
 					Directory.CreateDirectory(Path.Combine(h.Dir, dir));
 				File.Move(Path.Combine(h.In, "Game.dll"), Path.Combine(h.Dir, "b", "Game.dll"));
@@ -36,7 +36,7 @@ public abstract class LibShape { public abstract int Area(); } public class Squa
 
 				// Game is found only through the list form, Lib only through the long form; the output goes to --out.
 				// Keeper (before UnityMarkStep) keeps Extra, Writer (before the output step) finds no Game.dll yet,
-				// DevirtualizeStep seals the virtual method nothing overrides and calls Lib's only implementations directly.
+				// DevirtualizeStep seals the virtual methods nothing overrides (a nested type's too) and calls Lib's only implementations directly.
 				h.LinkOk($"-x={xml}", $"-d={h.Dir}/a,{h.Dir}/b", $"--search-directory={h.Dir}/c", "--out", output,
 					"-s=AlreTro.DevirtualizeStep", $"\"--custom-step=UnityMarkStep:Keeper, {steps}\"", $"\"--custom-step=Writer, {steps}\"");
 
@@ -46,6 +46,7 @@ public abstract class LibShape { public abstract int Area(); } public class Squa
 				Assert.NotNull(game.GetType("Extra"));
 				var run = game.GetType("Root").Methods.Single(m => m.Name == "Run");
 				Assert.True(run.IsFinal);
+				Assert.True(game.GetType("Root/Inner").Methods.Single(m => m.Name == "W").IsFinal);
 				Assert.Contains("System.Int32 Square::Area()", run.Body.Instructions.Select(i => i.Operand?.ToString()));
 				Assert.Equal("False", File.ReadAllText(output + ".txt"));
 			}

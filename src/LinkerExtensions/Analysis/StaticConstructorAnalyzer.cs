@@ -23,7 +23,7 @@ namespace AlreTro.Modification
             foreach(var triggerableCctor in GetTriggerableCctors(knowableCall.Known))
             {
                 if (MethodHasOtherUsesOfCctor(_inspector.Body.Method, knowableCall, triggerableCctor))
-                    return false;
+                    continue;
 
                 //at this point we've checked if another method != this could trigger the cctor, or another use in the same method
                 return true;

@@ -249,7 +249,7 @@ namespace AlreTro.Modification
 
 			if (range.IsSingle)
 			{
-				Remove(range.Start, null);
+				Remove(range.Start, newBranchTarget);
 				return;
 			}
 

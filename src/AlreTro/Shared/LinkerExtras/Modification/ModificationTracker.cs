@@ -122,7 +122,7 @@ namespace AlreTro.Modification.Stats
                     if (!linkedMethodsOnly ||
                         _context.Annotations.IsMarked(editList.First().Method))
                     {
-                        removedCount += editList.Sum(item => item.Net);
+                        removedCount -= editList.Sum(item => item.Net);
                     }
                 }
             }

@@ -82,7 +82,7 @@ namespace AlreTro.Modification
 			if (resolvedMethod.IsVirtual)
 			{
 				var overrides = _context.Annotations.GetOverrides(resolvedMethod);
-				if (resolvedMethod.IsAbstract && overrides != null && overrides.Count == 1)
+				if (resolvedMethod.IsAbstract && overrides != null && overrides.Count == 1 && _context.Annotations.GetOverrides(overrides[0]) == null)
 				{
 					resolvedMethod = overrides[0];
 				}

@@ -71,6 +71,7 @@ namespace AlreTro.Modification
 
 		public bool Contains(Instruction ins)
 		{
+			if (Empty) return false;
 			return Sequence.Any(i => i == ins);
 		}
 

@@ -36,7 +36,7 @@ namespace AlreTro.Steps.Marking
         private static bool ImplementsOrInheritsISubsystemOrISubsystemDescriptor(TypeDefinition type)
         {
             // if there's no inheritance left, return false
-            if (type.BaseType == null)
+            if (type == null || type.BaseType == null)
             {
                 return false;
             }

@@ -54,6 +54,11 @@ namespace AlreTro.Steps.Modification
                         else
                             replacementOpCodes.Add(OpCodes.Pop);
                     }
+                    else
+                    {
+                        replacementOpCodes.Add(OpCodes.Pop);
+                        replacementOpCodes.Add(OpCodes.Pop);
+                    }
 
                     if (replacementOpCodes.Count > 0)
                         editor.Replace(branch, replacementOpCodes.ToArray());
