@@ -29,7 +29,7 @@ namespace AlreTro.Modification
                 return true;
             }
 
-            //CCTor doesn't exist, can't be anything but us(or our base) to trigger it since the call is known....
+            //CCTor doesn't exist, can't be anything but us(or our base) to trigger it since the call is known....; or every cctor has another use first
             return false;
         }
 
