@@ -164,9 +164,9 @@ namespace AlreTro
 
 			if (LinkerOptions.IncludeXApi != null)
 			{
-				foreach (string assembly in LinkerOptions.IncludeXApi)
+				foreach (string file in LinkerOptions.IncludeXApi)
 				{
-					using (var reader = XmlReader.Create(assembly, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
+					using (var reader = XmlReader.Create(file, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
 						AddResolutionStep(p, new ResolveFromXApiStep(new XPathDocument(reader)));
 				}
 				custom_pipeline = true;

@@ -180,13 +180,13 @@ namespace AlreTro.Steps
                 _reprocessing.AddFirst(method);
         }
 
-        void EnqueueDependencies(MethodDefinition completed)
+        void EnqueueDependencies(MethodDefinition method)
         {
             HashSet<MethodDefinition> dependencies;
-            if (!_waitingOnDependenciesTable.TryGetValue(completed, out dependencies) || dependencies.Count <= 0)
+            if (!_waitingOnDependenciesTable.TryGetValue(method, out dependencies) || dependencies.Count <= 0)
                 return;
 
-            Enqueue(completed);
+            Enqueue(method);
             EnqueueFront(dependencies.Where(CouldBeProcessedFurther));
         }
 

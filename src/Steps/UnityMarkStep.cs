@@ -148,15 +148,15 @@ namespace AlreTro.Steps
             return base.ShouldMarkCustomAttribute(ca, provider);
         }
 
-        protected override bool ShouldMarkTopLevelCustomAttribute(AttributeProviderPair ala, MethodDefinition resolvedConstructor)
+        protected override bool ShouldMarkTopLevelCustomAttribute(AttributeProviderPair app, MethodDefinition resolvedConstructor)
         {
-            if (ResolveFromPreserveAttribute.IsPreserveAttribute(ala.Attribute.AttributeType))
+            if (ResolveFromPreserveAttribute.IsPreserveAttribute(app.Attribute.AttributeType))
                 return Context.KeepLinkTimeAttributes;
 
-            if (AssemblyUtils.IsUnityEngineModuleAttributeType(ala.Attribute.AttributeType))
+            if (AssemblyUtils.IsUnityEngineModuleAttributeType(app.Attribute.AttributeType))
                 return true;
 
-            return base.ShouldMarkTopLevelCustomAttribute(ala, resolvedConstructor);
+            return base.ShouldMarkTopLevelCustomAttribute(app, resolvedConstructor);
         }
 
         protected override void MarkThingsUsedViaReflection(Mono.Cecil.Cil.MethodBody body)

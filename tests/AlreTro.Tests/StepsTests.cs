@@ -205,10 +205,10 @@ class Square : Lib.Shape { public override int Area() { return 4; } }", "Lib", "
 				winmd.MainModule.Types.Add(new TypeDefinition("Windows.Foundation", "Uri", TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.WindowsRuntime, winmd.MainModule.TypeSystem.Object));
 				winmd.Write(Path.Combine(h.In, "Windows.winmd"));
 				var app = "-a=" + h.Compile("App", "public static class App { public static void Run() { new System.Collections.Specialized.StringCollection(); } }", "System") + " --skip-unresolved";
-				var system = Read(Path.Combine(ClassLibraries, "System.dll")).MainModule.GetType("System.Uri").Methods.Count;
+				var uriMethodCount = Read(Path.Combine(ClassLibraries, "System.dll")).MainModule.GetType("System.Uri").Methods.Count;
 
 				h.LinkOk(app, "-a=" + Path.Combine(h.In, "Windows.winmd"), "-p=link,System", "--rule-set=aggressive");
-				Assert.Equal(system, h.Output("System").MainModule.GetType("System.Uri").Methods.Count);
+				Assert.Equal(uriMethodCount, h.Output("System").MainModule.GetType("System.Uri").Methods.Count);
 
 				h.LinkOk(app, "-p=link,System", "--rule-set=aggressive");
 				Assert.Null(h.Output("System").MainModule.GetType("System.Uri"));

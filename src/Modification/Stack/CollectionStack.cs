@@ -119,9 +119,9 @@ namespace AlreTro.Modification.Stack
             }
         }
 
-        public void BeginCollector(CollectorType handler, int count)
+        public void BeginCollector(CollectorType collectorType, int count)
         {
-            _collectorStack.Push(new CollectionStackCollector(Needle.Current, count, handler));
+            _collectorStack.Push(new CollectionStackCollector(Needle.Current, count, collectorType));
             Needle.Advance();
         }
 

@@ -142,10 +142,10 @@ namespace AlreTro.Modification.Stack
 
 		static Instruction TryCheatBackForCompare(Instruction instruction)
 		{
-			var lk = TryCheatBackFromLoadAndStore(instruction);
+			var fromLoadAndStore = TryCheatBackFromLoadAndStore(instruction);
 
-			if (lk != instruction)
-				return lk;
+			if (fromLoadAndStore != instruction)
+				return fromLoadAndStore;
 
 			return TryCheatBackFromDup(instruction);
 		}

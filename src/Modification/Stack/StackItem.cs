@@ -38,9 +38,9 @@ namespace AlreTro.Modification.Stack
 
 				if (HasMetaInstructions)
 				{
-					foreach (var load in MetaInstructions)
+					foreach (var meta in MetaInstructions)
 					{
-						yield return load;
+						yield return meta;
 					}
 				}
 

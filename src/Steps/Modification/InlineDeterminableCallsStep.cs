@@ -26,13 +26,13 @@ namespace AlreTro.Steps.Modification
             {
                 foreach (var knowable in knowables)
                     if (AllowedToRemoveCall(knowable))
-                        if (IsCallWithDeterminableValue(knowable, out var kw))
+                        if (IsCallWithDeterminableValue(knowable, out var info))
                         {
                             StackEvaluationResultForCall se = Inspector.StackEvaluator.EvaluateForCall(knowable);
                             if (!se.Failed && !se.AnyParameterCouldHaveSideEffects && !se.ThisCouldHaveSideEffects && !se.AnyParameterDoesNotHaveInstruction && !se.ThisHasNoInstruction && !se.LoadInstructionOtherThanFirstIsTargeted)
                             {
                                 pendingEdit.RemoveInstructionCollection(se.AllLoadInstructions);
-                                pendingEdit.Replace(se.CallInstructionItself, kw.ReplacementInstruction);
+                                pendingEdit.Replace(se.CallInstructionItself, info.ReplacementInstruction);
                                 return pendingEdit.Apply();
                             }
                         }

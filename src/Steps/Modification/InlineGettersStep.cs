@@ -26,13 +26,13 @@ namespace AlreTro.Steps.Modification
             using (var pendingEdit = Edit())
             {
                 foreach (var knowable in knowables)
-                    if (IsModifiableCall(knowable, method, out var kw))
+                    if (IsModifiableCall(knowable, method, out var info))
                     {
                         StackEvaluationResultForCall se = Inspector.StackEvaluator.EvaluateForCall(knowable);
                         if (!se.Failed && !se.AnyParameterCouldHaveSideEffects && !se.AnyParameterDoesNotHaveInstruction)
                         {
-                            bool validUseBecauseImplicitThisValue = !kw.ResolvedFieldDefinition.IsStatic && kw.Method.IsStatic && kw.Method.Parameters.Count == 1;
-                            bool validUseBecauseNoThisValue = kw.ResolvedFieldDefinition.IsStatic && !kw.Method.IsStatic;
+                            bool validUseBecauseImplicitThisValue = !info.ResolvedFieldDefinition.IsStatic && info.Method.IsStatic && info.Method.Parameters.Count == 1;
+                            bool validUseBecauseNoThisValue = info.ResolvedFieldDefinition.IsStatic && !info.Method.IsStatic;
 
                             if (validUseBecauseNoThisValue && se.LoadInstructionOtherThanFirstIsTargeted)
                                 continue;
@@ -54,9 +54,9 @@ namespace AlreTro.Steps.Modification
                             if (se.HasMetaInstructions)
                                 pendingEdit.RemoveInstructionCollection(se.MetaInstructions);
 
-                            pendingEdit.Replace(se.CallInstructionItself, kw.ReplacementInstruction);
-                            if (kw.MakePublic)
-                                pendingEdit.MakePublic(kw.ResolvedFieldDefinition);
+                            pendingEdit.Replace(se.CallInstructionItself, info.ReplacementInstruction);
+                            if (info.MakePublic)
+                                pendingEdit.MakePublic(info.ResolvedFieldDefinition);
                         }
                     }
 

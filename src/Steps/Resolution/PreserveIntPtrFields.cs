@@ -10,9 +10,9 @@ namespace AlreTro.Steps.Resolution
     {
         public override void Process(LinkContext context)
         {
-            foreach (var e in context.GetAssemblies())
+            foreach (var assembly in context.GetAssemblies())
             {
-                foreach (var type in e.MainModule.Types.Where(IsInUnityNamespace))
+                foreach (var type in assembly.MainModule.Types.Where(IsInUnityNamespace))
                 {
                     if (context.Annotations.IsMarked(type))
                         PreserveIntPtrFieldsInType(context, type);

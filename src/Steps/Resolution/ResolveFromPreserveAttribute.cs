@@ -49,9 +49,9 @@ namespace AlreTro.Steps.Resolution
                 MarkTypeForPreserveAttribute(nested, context);
         }
 
-        private static bool HasPreserveAttribute(ICustomAttributeProvider type)
+        private static bool HasPreserveAttribute(ICustomAttributeProvider provider)
         {
-            return type.CustomAttributes.Any(c => IsPreserveAttribute(c.AttributeType));
+            return provider.CustomAttributes.Any(c => IsPreserveAttribute(c.AttributeType));
         }
 
         public static bool IsPreserveAttribute(TypeReference arg)

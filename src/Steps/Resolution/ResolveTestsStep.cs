@@ -23,10 +23,10 @@ namespace AlreTro.Steps.Resolution
         {
             return assembly.MainModule.AssemblyReferences.Any(asm =>
                 {
-                    string fileName = asm.Name;
+                    string name = asm.Name;
 
-                    return fileName == "nunit.framework" ||
-                        fileName == "UnityEngine.TestRunner";
+                    return name == "nunit.framework" ||
+                        name == "UnityEngine.TestRunner";
                 });
         }
 

@@ -78,10 +78,10 @@ namespace AlreTro.Steps.Diagnostic.Reports
 						foreach (var processingResult in Context.ModificationTracker.GetProcessingResults().OrderBy(p => p.Value.Count).Reverse())
 						{
 							int waitingCount = processingResult.Value.Count(item => item == PassResult.WaitingOnDependencies);
-							int completeCount = processingResult.Value.Count(item => item == PassResult.Modified);
+							int modifiedCount = processingResult.Value.Count(item => item == PassResult.Modified);
 							int noneCount = processingResult.Value.Count(item => item == PassResult.NoneAvailable);
 							
-							tw.WriteLine($"{processingResult.Value.Count} (W:{waitingCount} M:{completeCount} N:{noneCount}) {processingResult.Key.FullName}");
+							tw.WriteLine($"{processingResult.Value.Count} (W:{waitingCount} M:{modifiedCount} N:{noneCount}) {processingResult.Key.FullName}");
 						}
 					}
 				}
