@@ -365,7 +365,7 @@ namespace AlreTro
                 if (RuleSet == RuleSet.Experimental)
                 {
                     if( (Architecture == null) && !(Platform is AndroidRuntimePlatform) )
-                        throw new ArgumentException($"The {NameFor("Architecture")} is required when {NameFor(nameof(UseEditorOptions))} and the value of {NameFor(nameof(RuleSet))} is {RuleSet}");
+                        throw new ArgumentException($"The {NameFor(nameof(Architecture))} is required when {NameFor(nameof(UseEditorOptions))} and the value of {NameFor(nameof(RuleSet))} is {RuleSet}");
                     
                     if (Platform == null)
                         throw new ArgumentException($"The {NameFor(nameof(Platform))} is required when {NameFor(nameof(UseEditorOptions))} and the value of {NameFor(nameof(RuleSet))} is {RuleSet}");
@@ -378,10 +378,10 @@ namespace AlreTro
             }
             
             if ((Dotnetprofile == null) && IncludeProfileSearchDirs)
-                throw new ArgumentException($"The {NameFor("IncludeProfileSearchDirs")} can only be used when the {NameFor("Dotnetprofile")} option is used");
+                throw new ArgumentException($"The {NameFor(nameof(IncludeProfileSearchDirs))} can only be used when the {NameFor(nameof(Dotnetprofile))} option is used");
             
             if ((Dotnetprofile == null) && IncludeProfileDescriptors)
-                throw new ArgumentException($"The {NameFor("IncludeProfileDescriptors")} can only be used when the {NameFor("Dotnetprofile")} option is used");
+                throw new ArgumentException($"The {NameFor(nameof(IncludeProfileDescriptors))} can only be used when the {NameFor(nameof(Dotnetprofile))} option is used");
         }
 
         private static void SetupOtherArgumentsBasedOnProfile()
@@ -476,7 +476,7 @@ namespace AlreTro
             }
             else
             {
-                throw new NotSupportedException($"Unsupported {"RuleSet"} value of {RuleSet}");
+                throw new NotSupportedException($"Unsupported {nameof(RuleSet)} value of {RuleSet}");
             }
         }
 

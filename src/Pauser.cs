@@ -27,7 +27,7 @@ namespace AlreTro
 			if (LinkerOptions.Out == null)
 				return;
 
-			var pauseFilePath = LinkerOptions.Out.Combine("AlreTro_Diagnostics", PauseFileName);
+			var pauseFilePath = LinkerOptions.Out.Combine(UnityLinkContext.DiagnosticsDirectoryName, PauseFileName);
 			
 			pauseFilePath.DeleteIfExists();
 			

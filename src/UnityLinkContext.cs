@@ -95,7 +95,7 @@ namespace AlreTro
             if (DescriptorDirectories == null || DescriptorDirectories.Length == 0)
                 return Enumerable.Empty<NPath>();
 
-            var assemblyNames = new HashSet<string>(GetAssemblies().Select((AssemblyDefinition asm) => { return asm.Name.Name; }));
+            var assemblyNames = new HashSet<string>(GetAssemblies().Select(asm => asm.Name.Name));
             return DescriptorDirectories.SelectMany(d => d.Files("*.xml")).Where(f => assemblyNames.Contains(f.FileNameWithoutExtension));
         }
 

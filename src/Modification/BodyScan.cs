@@ -96,9 +96,9 @@ namespace AlreTro.Modification
 				var targets = ins.Operand as Instruction[];
 				if (targets != null)
 				{
-					foreach (var target1 in targets)
+					foreach (var switchTarget in targets)
 					{
-						AddInstructionsTargetted(ins, target1);
+						AddInstructionsTargetted(ins, switchTarget);
 					}
 				}
 			}
@@ -142,8 +142,7 @@ namespace AlreTro.Modification
 
 		private object KeyForLoad(Instruction ins)
 		{
-			OpCode opCode = ins.OpCode;
-			switch (opCode.Code)
+			switch (ins.OpCode.Code)
 			{
 				case Code.Ldfld:
 				case Code.Ldflda:

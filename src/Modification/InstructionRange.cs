@@ -95,7 +95,7 @@ namespace AlreTro.Modification
 		{
 			if (obj == null) return false;
 			var other = obj as InstructionRange;
-			if (other == default(InstructionRange)) return false;
+			if (other == null) return false;
 			return Start == other.Start && End == other.End;
 		}
 

@@ -61,10 +61,9 @@ namespace AlreTro.Modification
             {
                 throw new ArgumentNullException("ins");
             }
-            MethodReference call;
             if (ins.CallsAMethod())
             {
-                if ((call = ins.Operand as MethodReference) != null)
+                if (ins.Operand is MethodReference call)
                 {
                     if (IsWhitelisted(call))
                     {

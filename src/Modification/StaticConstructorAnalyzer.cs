@@ -84,8 +84,7 @@ namespace AlreTro.Modification
 					return false;
 
 				//check operands on our IL
-				TypeReference tr;
-				if ((tr = ins.Operand as TypeReference) != null) // could also be reached through MemberReference, but this could be local var, field, parameter, param array array types, default(X) case, etc
+				if (ins.Operand is TypeReference tr) // could also be reached through MemberReference, but this could be local var, field, parameter, param array array types, default(X) case, etc
 				{
 					//if anything refers to our cctor's type, we know it will trigger our cctor if it wasn't already
 					if (ResolvedTypeMatches(tr, cctor.DeclaringType))
@@ -97,8 +96,7 @@ namespace AlreTro.Modification
 					if (ResolvedTypeMatches(mr.DeclaringType, cctor.DeclaringType))
 						return true;
 
-					FieldReference fr;
-					if((fr = ins.Operand as FieldReference) != null) //could also be reached through TypeReference, but this is a local var or field;  access will force our cctor
+					if (ins.Operand is FieldReference fr) //could also be reached through TypeReference, but this is a local var or field;  access will force our cctor
 					{
 						if (ResolvedTypeMatches(fr.FieldType, cctor.DeclaringType))
 							return true;

@@ -135,7 +135,7 @@ namespace AlreTro.Steps
             Annotations.SetAction(entryPoint, MethodAction.ForceParse);
         }
 
-        private void AddStepToStartOfResolvePhase(Mono.Linker.Steps.IStep newStep)
+        private void AddStepToStartOfResolvePhase(IStep newStep)
         {
             // This is a bit hacky. By default, all custom steps are inserted to the
             // end of the requested step phase. In order to perform the custom steps here at the beginning of that phase, we

@@ -26,13 +26,11 @@ namespace AlreTro.Modification.Stack
 			{
 				return null;
 			}
-			ExceptionStackItem exceptionStackItem = stackItem as ExceptionStackItem;
-			if (exceptionStackItem != null)
+			if (stackItem is ExceptionStackItem exceptionStackItem)
 			{
 				return exceptionStackItem.Handler.CatchType;
 			}
-			DupStackItem dupStackItem = stackItem as DupStackItem;
-			if (dupStackItem != null)
+			if (stackItem is DupStackItem dupStackItem)
 			{
 				return AttemptToFigureOutType(dupStackItem.OriginalDuplicated);
 			}
@@ -51,9 +49,9 @@ namespace AlreTro.Modification.Stack
 			}
 			if (instruction.Operand != null)
 			{
-				if (instruction.Operand is MethodReference node)
+				if (instruction.Operand is MethodReference method)
 				{
-					return GetPushTypeForMethod(instruction, node);
+					return GetPushTypeForMethod(instruction, method);
 				}
 				if (instruction.Operand is TypeReference result)
 				{
@@ -114,17 +112,17 @@ namespace AlreTro.Modification.Stack
 			{
 				return pd.ParameterType;
 			}
-			int num = instruction.GetLoadOrStoreIndex();
+			int index = instruction.GetLoadOrStoreIndex();
 			bool hasThis = stackItem.Body.Method.HasThis;
-			if (num == 0 && hasThis)
+			if (index == 0 && hasThis)
 			{
 				return stackItem.Body.Method.DeclaringType;
 			}
 			if (hasThis)
 			{
-				num--;
+				index--;
 			}
-			return stackItem.Body.Method.Parameters[num].ParameterType;
+			return stackItem.Body.Method.Parameters[index].ParameterType;
 		}
 	}
 }

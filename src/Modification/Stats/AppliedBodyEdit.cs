@@ -39,12 +39,12 @@ namespace AlreTro.Modification.Stats
                 builder.AppendLine($"Modified : {Method.FullName}");
             }
             
-            builder.AppendLine(StringExtensions.Indent($"Feature : {AssociatedFeature}", 2));
-            builder.AppendLine(StringExtensions.Indent($"Net Change in # of Instruction  : {Net}", 2));
+            builder.AppendLine($"Feature : {AssociatedFeature}".Indent(2));
+            builder.AppendLine($"Net Change in # of Instruction  : {Net}".Indent(2));
             
             foreach (var a in AppliedActions)
             {
-                builder.AppendLine(StringExtensions.Indent("Action: " + a.Action.Name, 2));
+                builder.AppendLine(("Action: " + a.Action.Name).Indent(2));
                 a.AppendForLogging(builder, 2+2);
             }
 

@@ -34,7 +34,7 @@ namespace AlreTro.Modification.Stats
 
         public override void AppendForLogging(StringBuilder builder, int baseIdent)
         {
-            builder.AppendLine(StringExtensions.Indent($"Field Made Public {_field}", baseIdent));
+            builder.AppendLine($"Field Made Public {_field}".Indent(baseIdent));
         }
     }
 }

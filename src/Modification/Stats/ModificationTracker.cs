@@ -8,7 +8,7 @@ using Mono.Cecil.Cil;
 namespace AlreTro.Modification.Stats
 {
     /// <summary>
-    /// Used to track any modifications (currently done via <see cref="MethodBodyEditor"/>s) made by the linker.<br/>
+    /// Used to track any modifications (currently done via <see cref="BodyEditor"/>s) made by the linker.<br/>
     /// Designed such that the tracking of details doesn't have a performance impact when null. (E.g. use
     /// ?. and there is no class calling instance, or all methods early exit if set to null)<br/>
     /// Most data is also only tracked when <see cref="LinkerOptions.EnableReport"/> is set to true

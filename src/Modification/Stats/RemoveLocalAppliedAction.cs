@@ -21,7 +21,7 @@ namespace AlreTro.Modification.Stats
 
         public override void AppendForLogging(StringBuilder builder, int baseIdent)
         {
-            builder.AppendLine(StringExtensions.Indent($"Removed Local [{_originalIndex}] of type {_variable.VariableType}", baseIdent));
+            builder.AppendLine($"Removed Local [{_originalIndex}] of type {_variable.VariableType}".Indent(baseIdent));
         }
     }
 }

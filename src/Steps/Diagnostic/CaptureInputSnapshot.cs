@@ -49,7 +49,7 @@ namespace AlreTro.Steps.Diagnostic
                         if (embeddedXmlFile.ToNPath().ExtensionWithDot != ".xml")
                             continue;
 
-                        var resource = assembly.MainModule.Resources.First<Resource>(r => r.Name == embeddedXmlFile);
+                        var resource = assembly.MainModule.Resources.First(r => r.Name == embeddedXmlFile);
                         var dumpTxtPath = outputDir.Combine($"{assembly.Name.Name}-EmbeddedResource-{embeddedXmlFile}");
                         DumpResource((EmbeddedResource)resource, dumpTxtPath);
                     }

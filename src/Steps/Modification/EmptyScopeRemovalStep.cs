@@ -83,7 +83,7 @@ namespace AlreTro.Steps.Modification
 
         private static bool CatchHasSharedLeave(BetterExceptionHandler handler, TryBlock[] otherBlocks)
         {
-            return otherBlocks.Any((TryBlock b) => b.TryRange.End == handler.Range.End);
+            return otherBlocks.Any(b => b.TryRange.End == handler.Range.End);
         }
 
         private static bool TryRangeHasSharedLeave(TryBlock tryBlock, TryBlock[] otherBlocks)

@@ -4,7 +4,6 @@ using System.Xml.XPath;
 using Mono.Cecil;
 using Mono.Linker;
 using Mono.Linker.Steps;
-using Whitelist_AssemblyAction = Mono.Linker.AssemblyAction;
 
 namespace AlreTro.Steps.Resolution
 {
